@@ -1,0 +1,13 @@
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+	public partial class AddGoogleCalendarTimelineView : ViewControl
+	{
+		public AddGoogleCalendarTimelineView()
+		{
+			// Loads the XAML layout, which creates the AuthorizeBtn button.
+			InitializeComponent();
+		}
+	}
+}
