@@ -1,0 +1,30 @@
+// The host stand-in's start: loads the parts, runs one command and prints what comes back.
+using Host;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+var options = args.Skip(1).Chunk(2).ToLookup(p => p[0].TrimStart('-'), p => p.ElementAtOrDefault(1));
+string Option(string name) => options[name].LastOrDefault();
+int? Number(string name) => Option(name) is { } text ? int.Parse(text) : null;
+
+var host = new PluginHost(Option("data") ?? Path.Combine(Path.GetTempPath(), "host-data"));
+switch (args.FirstOrDefault())
+{
+    case "document":
+        var (results, kept) = host.GetDocument(new ApplicationInfo
+        {
+            ProcessName = Option("process"),
+            WindowTitle = Option("title"),
+            ProductMajorPart = Number("major"),
+            ProcessId = Number("pid"),
+            WindowHandle = Number("hwnd") ?? 0
+        });
+        foreach (var (retriever, document) in results)
+        {
+            Console.WriteLine($"{retriever.GetType().Name}: {document?.ToString() ?? "none"}");
+        }
+        Console.WriteLine($"kept: {kept?.ToString() ?? "none"}");
+        return 0;
+    default:
+        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR]");
+        return 2;
+}
