@@ -2,8 +2,13 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
+using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace Plugins.AutoDeskInventor;
 
@@ -29,6 +34,39 @@ public class InventorRetriever : DocumentRetreiverBase
         // name fails the match.
         return string.Equals(application.ProcessName,decodedString, StringComparison.OrdinalIgnoreCase);
         
+    }
+
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        try
+        {
+            var inventor = MarshalEx.GetActiveObject("Inventor.Application");
+            var activeDocument = inventor.CallMethod("ActiveDocument", BindingFlags.GetProperty, Array.Empty<object>());
+            if (activeDocument == null)
+            {
+                return null;
+            }
+
+            var fullFileName = (string)activeDocument.CallMethod("FullFileName", BindingFlags.GetProperty, Array.Empty<object>());
+            var document = new DocumentInfo
+            {
+                DocumentGroupName = Path.GetFileName(fullFileName),
+                DocumentName = fullFileName,
+                DocumentType = "file"
+            };
+            _cachedDocuments[application.WindowTitle] = document;
+            return document;
+        }
+        catch (COMException ex) when ((uint)ex.HResult == RPC_E_SERVERCALL_RETRYLATER)
+        {
+            // A busy program can't answer; the document last seen under this title stands in.
+            return _cachedDocuments.GetValueOrDefault(application.WindowTitle);
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return null;
+        }
     }
 
 }

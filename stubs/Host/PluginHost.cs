@@ -10,7 +10,7 @@ namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["Plugins.BluebeamRevu"];
+    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 

@@ -6,6 +6,11 @@ var options = args.Skip(1).Chunk(2).ToLookup(p => p[0].TrimStart('-'), p => p.El
 string Option(string name) => options[name].LastOrDefault();
 int? Number(string name) => Option(name) is { } text ? int.Parse(text) : null;
 
+if (Option("desktop") is { } desktop)
+{
+    Desktop.Load(desktop);
+}
+
 var host = new PluginHost(Option("data") ?? Path.Combine(Path.GetTempPath(), "host-data"));
 switch (args.FirstOrDefault())
 {
@@ -25,6 +30,6 @@ switch (args.FirstOrDefault())
         Console.WriteLine($"kept: {kept?.ToString() ?? "none"}");
         return 0;
     default:
-        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR]");
+        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR] [--desktop FILE.json]");
         return 2;
 }
