@@ -1,5 +1,6 @@
 // The host stand-in's loading: joins the parts the way the host does, and no more.
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -10,13 +11,13 @@ namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
+    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 
     public List<object> Plugins { get; } = [];
 
-    public PluginHost(string dataDir)
+    public PluginHost(string dataDir, IEnumerable<KeyValuePair<string, string>> settings = null)
     {
         var services = new ServiceCollection();
         var contexts = Parts.Select(Assembly.Load).ToDictionary(a => a, a => new PluginContext
@@ -32,6 +33,7 @@ public class PluginHost
             }
         }
 
+        services.AddSingleton(new GlobalAppSettings(dataDir, settings ?? []));
         Services = services.BuildServiceProvider();
         foreach (var (assembly, context) in contexts)
         {

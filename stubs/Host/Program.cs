@@ -11,7 +11,8 @@ if (Option("desktop") is { } desktop)
     Desktop.Load(desktop);
 }
 
-var host = new PluginHost(Option("data") ?? Path.Combine(Path.GetTempPath(), "host-data"));
+var settings = options["setting"].Select(s => s.Split('=', 2)).Select(p => KeyValuePair.Create(p[0], p[1]));
+var host = new PluginHost(Option("data") ?? Path.Combine(Path.GetTempPath(), "host-data"), settings);
 switch (args.FirstOrDefault())
 {
     case "document":
@@ -30,6 +31,6 @@ switch (args.FirstOrDefault())
         Console.WriteLine($"kept: {kept?.ToString() ?? "none"}");
         return 0;
     default:
-        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR] [--desktop FILE.json]");
+        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR] [--desktop FILE.json] [--setting KEY=VALUE]...");
         return 2;
 }

@@ -11,13 +11,20 @@ static class TestHost
     /// <summary>The user's LocalApplicationData, pointed into Root.</summary>
     public static readonly string LocalApplicationData = Path.Combine(Root, "local");
 
+    /// <summary>The user's ApplicationData, pointed into Root.</summary>
+    public static readonly string ApplicationData = Path.Combine(Root, "roaming");
+
     static TestHost()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalApplicationData);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ApplicationData);
     }
 
-    public static PluginHost Load() => new(Directory.CreateTempSubdirectory("data").FullName);
+    public static string NewDataDir() => Directory.CreateTempSubdirectory("data").FullName;
 
-    public static DocumentInfo Document(this PluginHost host, string process, string title, int? major = null) =>
-        host.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = major }).Kept;
+    public static PluginHost Load(string dataDir = null, params (string Key, string Value)[] settings) =>
+        new(dataDir ?? NewDataDir(), settings.Select(s => KeyValuePair.Create(s.Key, s.Value)));
+
+    public static DocumentInfo Document(this PluginHost host, string process, string title, int? major = null, int? pid = null) =>
+        host.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = major, ProcessId = pid }).Kept;
 }

@@ -7,3 +7,26 @@ namespace Finkit.ManicTime.Shared.Helpers
             candidates.Any(c => string.Equals(value, c, StringComparison.OrdinalIgnoreCase));
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again a few times while the file is in use.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < 3)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
