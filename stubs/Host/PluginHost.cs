@@ -5,13 +5,15 @@ using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
+    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 
@@ -34,6 +36,7 @@ public class PluginHost
         }
 
         services.AddSingleton(new GlobalAppSettings(dataDir, settings ?? []));
+        services.AddLogging(logging => logging.AddConsole(console => console.LogToStandardErrorThreshold = LogLevel.Trace));
         Services = services.BuildServiceProvider();
         foreach (var (assembly, context) in contexts)
         {
@@ -61,4 +64,8 @@ public class PluginHost
             .Select(r => (r, r.GetDocument(application))).ToList();
         return (results, results.Select(r => r.Item2).FirstOrDefault(d => !string.IsNullOrEmpty(d?.DocumentGroupName)));
     }
+
+    /// <summary>Each status provider with its answer (null: it does not claim the process).</summary>
+    public List<(IApplicationStatusProvider Provider, ApplicationStatus? Status)> GetStatus(ActiveProcess process, nint windowHandle) =>
+        Services.GetServices<IApplicationStatusProvider>().Select(p => (p, p.GetApplicationStatus(process, windowHandle))).ToList();
 }

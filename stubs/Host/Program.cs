@@ -1,5 +1,6 @@
 // The host stand-in's start: loads the parts, runs one command and prints what comes back.
 using Host;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 var options = args.Skip(1).Chunk(2).ToLookup(p => p[0].TrimStart('-'), p => p.ElementAtOrDefault(1));
@@ -30,7 +31,14 @@ switch (args.FirstOrDefault())
         }
         Console.WriteLine($"kept: {kept?.ToString() ?? "none"}");
         return 0;
+    case "status":
+        foreach (var (provider, status) in host.GetStatus(new ActiveProcess { ProcessName = Option("process"), ProductMajorPart = Number("major") }, Number("hwnd") ?? 0))
+        {
+            Console.WriteLine($"{provider.GetType().Name}: {status?.ToString() ?? "none"}");
+        }
+        return 0;
     default:
-        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] [--data DIR] [--desktop FILE.json] [--setting KEY=VALUE]...");
+        Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] | status --process NAME --major N --hwnd H");
+        Console.Error.WriteLine("       options: [--data DIR] [--desktop FILE.json] [--setting KEY=VALUE]...");
         return 2;
 }

@@ -104,10 +104,13 @@ public class CustomTitleTests
         Assert.Equal("cat.png", host.Document("paint", "cat.png - Paint").DocumentName);
 
         File.WriteAllText(LocalRules(dataDir), "paint\t^(.*)\\.png - Paint$\n");
-        for (var i = 0; i < 50 && host.Document("paint", "dog.png - Paint").DocumentName != "dog"; i++)
+        // A title is asked once: the answer for a title is cached until the title changes.
+        var i = 0;
+        while (i < 50 && host.Document("paint", $"dog{i}.png - Paint").DocumentName != $"dog{i}")
         {
             await Task.Delay(100);
+            i++;
         }
-        Assert.Equal("dog", host.Document("paint", "dog.png - Paint").DocumentName);
+        Assert.True(i < 50);
     }
 }

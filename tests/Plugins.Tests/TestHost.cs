@@ -25,6 +25,6 @@ static class TestHost
     public static PluginHost Load(string dataDir = null, params (string Key, string Value)[] settings) =>
         new(dataDir ?? NewDataDir(), settings.Select(s => KeyValuePair.Create(s.Key, s.Value)));
 
-    public static DocumentInfo Document(this PluginHost host, string process, string title, int? major = null, int? pid = null) =>
-        host.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = major, ProcessId = pid }).Kept;
+    public static DocumentInfo Document(this PluginHost host, string process, string title, int? major = null, int? pid = null, nint hwnd = 0) =>
+        host.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = major, ProcessId = pid, WindowHandle = hwnd }).Kept;
 }

@@ -30,3 +30,11 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class ObjectExtensions
+    {
+        public static bool IsAnyOf<T>(this T value, params T[] candidates) => candidates.Contains(value);
+    }
+}
