@@ -41,13 +41,13 @@ public class InventorRetriever : DocumentRetreiverBase
         try
         {
             var inventor = MarshalEx.GetActiveObject("Inventor.Application");
-            var activeDocument = inventor.CallMethod("ActiveDocument", BindingFlags.GetProperty, Array.Empty<object>());
+            var activeDocument = CallMethod(inventor, "ActiveDocument", BindingFlags.GetProperty, Array.Empty<object>());
             if (activeDocument == null)
             {
                 return null;
             }
 
-            var fullFileName = (string)activeDocument.CallMethod("FullFileName", BindingFlags.GetProperty, Array.Empty<object>());
+            var fullFileName = (string)CallMethod(activeDocument, "FullFileName", BindingFlags.GetProperty, Array.Empty<object>());
             var document = new DocumentInfo
             {
                 DocumentGroupName = Path.GetFileName(fullFileName),
@@ -67,6 +67,14 @@ public class InventorRetriever : DocumentRetreiverBase
             ApplicationLog.WriteError(ex);
             return null;
         }
+    }
+
+    /// <summary>
+    /// Late-bound COM call through reflection; the member's own exception is thrown unwrapped.
+    /// </summary>
+    private static object CallMethod(object source, string methodName, BindingFlags flags, params object[] parameters)
+    {
+        return source.GetType().InvokeMember(methodName, flags | BindingFlags.DoNotWrapExceptions, null, source, parameters);
     }
 
 }

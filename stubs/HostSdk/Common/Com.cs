@@ -1,7 +1,5 @@
 // Stand-in for the host's COM helpers. There is no COM here: running programs are objects
-// registered under their ProgID, and late-bound calls go through reflection.
-using System.Reflection;
-using System.Runtime.ExceptionServices;
+// registered under their ProgID.
 using System.Runtime.InteropServices;
 
 namespace Finkit.ManicTime.Common.Win32.COM
@@ -15,22 +13,5 @@ namespace Finkit.ManicTime.Common.Win32.COM
 
         public static object GetActiveObject(string progId) =>
             RunningObjects.TryGetValue(progId, out var running) ? running : throw new COMException("Operation unavailable", MK_E_UNAVAILABLE);
-    }
-
-    public static class ComExtensions
-    {
-        /// <summary>A late-bound call; the member's own exception is thrown as it is, as over IDispatch.</summary>
-        public static object CallMethod(this object target, string name, BindingFlags flags, params object[] args)
-        {
-            try
-            {
-                return target.GetType().InvokeMember(name, flags, null, target, args);
-            }
-            catch (TargetInvocationException ex) when (ex.InnerException != null)
-            {
-                ExceptionDispatchInfo.Throw(ex.InnerException);
-                throw;
-            }
-        }
     }
 }
