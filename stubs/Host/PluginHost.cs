@@ -1,6 +1,14 @@
 // The host stand-in's loading: joins the parts the way the host does, and no more.
 using System.Reflection;
+using System.Text.Json;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -13,7 +21,7 @@ namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
+    public static readonly string[] Parts = ["ClientPlugins.Timelines.OutlookCalendar", "Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 
@@ -24,23 +32,44 @@ public class PluginHost
         var services = new ServiceCollection();
         var contexts = Parts.Select(Assembly.Load).ToDictionary(a => a, a => new PluginContext
         {
+            Spec = a.GetName().Name,
             AssemblyDir = Path.GetDirectoryName(a.Location),
             ContentDir = Path.Combine(dataDir, a.GetName().Name!)
         });
         foreach (var (assembly, context) in contexts)
         {
-            foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 ((IServiceConfigurator)Create(null, type, context)).ConfigureServices(services);
             }
         }
 
         services.AddSingleton(new GlobalAppSettings(dataDir, settings ?? []));
+        var registry = new TimelineRegistry();
+        services.AddSingleton(registry);
+        services.AddSingleton<ITimelineTypeRegistry>(registry);
+        services.AddSingleton<ISourceTypeRegistry>(registry);
+        services.AddSingleton<ITimelineFactory>(registry);
+        services.AddSingleton<ITimelineEntityFactory>(registry);
+        services.AddSingleton<ITranslator, Translator>();
         services.AddLogging(logging => logging.AddConsole(console => console.LogToStandardErrorThreshold = LogLevel.Trace));
         Services = services.BuildServiceProvider();
         foreach (var (assembly, context) in contexts)
         {
-            Plugins.AddRange(assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => Create(Services, t, context)));
+            Plugins.AddRange(LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => Create(Services, t, context)));
+        }
+    }
+
+    /// <summary>The types that load here: WPF types don't, as WPF isn't on this machine.</summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.Where(t => t != null);
         }
     }
 
@@ -68,4 +97,35 @@ public class PluginHost
     /// <summary>Each status provider with its answer (null: it does not claim the process).</summary>
     public List<(IApplicationStatusProvider Provider, ApplicationStatus? Status)> GetStatus(ActiveProcess process, nint windowHandle) =>
         Services.GetServices<IApplicationStatusProvider>().Select(p => (p, p.GetApplicationStatus(process, windowHandle))).ToList();
+
+    public TimelineRegistry Timelines => Services.GetRequiredService<TimelineRegistry>();
+
+    /// <summary>A timeline of the type from the registered factory, its properties filled from JSON.</summary>
+    public Timeline CreateTimeline(string type, Dictionary<string, JsonElement> properties)
+    {
+        var timeline = Timelines.Create(type, null);
+        foreach (var (key, value) in properties)
+        {
+            timeline.Properties[key] = value;
+        }
+        return timeline;
+    }
+
+    /// <summary>Runs the registered day view loader for one timeline and waits for its report.</summary>
+    public (DayViewLoadResult Result, Exception Error) LoadDayView(Timeline timeline, DateTime from, DateTime to)
+    {
+        var done = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+        Timelines.DayViewLoaders[timeline.TimelineType.Name].BeginLoad(new() { [timeline] = null }, from, to, (results, error) =>
+        {
+            if (results.TryGetValue(timeline, out var result))
+            {
+                done.TrySetResult((result, error));
+            }
+        });
+        return done.Task.WaitAsync(TimeSpan.FromMinutes(1)).Result;
+    }
+
+    /// <summary>The registered activity fetcher's activities for the days from to to (day numbers).</summary>
+    public IEnumerable<Activity> FetchActivities(Timeline timeline, int from, int to) =>
+        Timelines.ActivityFetchers[timeline.TimelineType.Name].Enumerate(timeline, from, to, null, DefaultNodeBehavior.Include);
 }

@@ -1,5 +1,11 @@
 // The host stand-in's start: loads the parts, runs one command and prints what comes back.
+using System.Globalization;
+using System.Text.Json;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Host;
+using Microsoft.Extensions.DependencyInjection;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -37,8 +43,34 @@ switch (args.FirstOrDefault())
             Console.WriteLine($"{provider.GetType().Name}: {status?.ToString() ?? "none"}");
         }
         return 0;
+    case "timeline":
+        var timeline = host.CreateTimeline(Option("type"), JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(Option("properties"))));
+        var (from, to) = (DateOnly.Parse(Option("from"), CultureInfo.InvariantCulture).DayNumber, DateOnly.Parse(Option("to"), CultureInfo.InvariantCulture).DayNumber);
+        var shift = host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift();
+        var (dayView, error) = host.LoadDayView(timeline, from.AsStartDateTime(shift), to.AsEndDateTime(shift));
+        Console.WriteLine("day view:");
+        Print(() => error == null ? dayView?.Activities ?? [] : throw error);
+        Console.WriteLine("activities:");
+        Print(() => host.FetchActivities(timeline, from, to).ToArray());
+        return 0;
     default:
         Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] | status --process NAME --major N --hwnd H");
+        Console.Error.WriteLine("       | timeline --type TYPE --properties FILE.json --from YYYY-MM-DD --to YYYY-MM-DD");
         Console.Error.WriteLine("       options: [--data DIR] [--desktop FILE.json] [--setting KEY=VALUE]...");
         return 2;
+}
+
+static void Print(Func<Activity[]> activities)
+{
+    try
+    {
+        foreach (var a in activities())
+        {
+            Console.WriteLine($"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  [{a.Group?.DisplayName}]");
+        }
+    }
+    catch (Exception ex)
+    {
+        Console.WriteLine($"  error: {ex.GetBaseException().Message}");
+    }
 }

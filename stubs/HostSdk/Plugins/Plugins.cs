@@ -12,6 +12,9 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext
     {
+        /// <summary>What the host knows of the part (the host stand-in: its assembly name).</summary>
+        public object Spec { get; set; }
+
         /// <summary>The folder the part's assembly was loaded from.</summary>
         public string AssemblyDir { get; set; }
 

@@ -1,4 +1,5 @@
 // Stand-in for the host's shared helpers: the members the parts call.
+using System.IO;
 namespace Finkit.ManicTime.Shared.Helpers
 {
     public static class StringExtensions
@@ -36,5 +37,66 @@ namespace Finkit.ManicTime.Shared
     public static class ObjectExtensions
     {
         public static bool IsAnyOf<T>(this T value, params T[] candidates) => candidates.Contains(value);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class ThreadHelper
+    {
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+    }
+
+    /// <summary>Colours are packed as ARGB integers.</summary>
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(byte red, byte green, byte blue) => unchecked((int)0xFF000000) | red << 16 | green << 8 | blue;
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked by the name, the same for the same name in every run.</summary>
+        public static int GetRandomColor(string name)
+        {
+            var hash = 2166136261;
+            foreach (var c in name)
+            {
+                hash = (hash ^ c) * 16777619;
+            }
+            return ColorHelper.RgbValuesToColor((byte)hash, (byte)(hash >> 8), (byte)(hash >> 16));
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
+{
+    public static class PluginDescriptionExtensions
+    {
+        public static string GetPluginTooltipDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) ? displayName : displayName + Environment.NewLine + description;
+
+        public static string GetPluginDetailsDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) ? displayName : description;
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
     }
 }

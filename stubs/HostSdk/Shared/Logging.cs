@@ -1,4 +1,5 @@
 // Stand-in for the host's application log: writes each entry as a line to Writer (standard error by default).
+using System.IO;
 using System.Text.RegularExpressions;
 
 namespace Finkit.ManicTime.Shared.Logging

@@ -1,0 +1,56 @@
+using ClientPlugins.Timelines.OutlookCalendar;
+using Finkit.ManicTime.Plugins.Groups;
+
+namespace Plugins.Tests;
+
+public class OutlookCalendarTests
+{
+    private const string Type = OutlookCalendarPlugin.TimelineTypeName;
+
+    [Fact]
+    public void Registration_carries_every_part_under_one_type_name_and_the_timeline_keeps_its_properties()
+    {
+        var registry = TestHost.Load().Timelines;
+
+        Assert.All(new System.Collections.IDictionary[] { registry.TimelineTypes, registry.TimelineFactories, registry.EntityFactories, registry.SourceTypes, registry.DayViewLoaders, registry.AddTimelineViewModelFactories, registry.ActivityFetchers },
+            d => Assert.True(d.Contains(Type)));
+        var timeline = (OutlookCalendarTimeline)registry.Create(OutlookCalendarTimeline.OutlookCalendarSourceId, "Mail");
+        timeline.OutlookCalendars = [new OutlookCalendar { Name = "Team", OutlookCalendarId = "id-1", Color = 5 }];
+        timeline.UseCategories = true;
+
+        Assert.Equal("id-1", Assert.Single(timeline.OutlookCalendars).OutlookCalendarId);
+        Assert.True(timeline.UseCategories);
+        Assert.Equal(2, timeline.Properties.Count);
+    }
+
+    [Fact]
+    public void Groups_are_picked_by_the_first_category_with_the_default_as_fallback()
+    {
+        var groups = new OutlookGroups();
+        Assert.ThrowsAny<Exception>(() => groups.GetGroup("Work"));
+
+        var work = new Group { DisplayName = "Work" };
+        groups.Add(work);
+        var first = new Group { DisplayName = "First calendar" };
+        var second = new Group { DisplayName = "Second calendar" };
+        groups.SetDefaultGroup(first);
+        groups.SetDefaultGroup(second);
+
+        Assert.Same(work, groups.GetGroup("Work, Travel"));
+        Assert.Same(second, groups.GetGroup("Travel"));
+        Assert.Same(second, groups.GetGroup(""));
+        Assert.DoesNotContain(first, groups);
+    }
+
+    [Fact]
+    public void Day_view_reports_the_error_for_the_timeline_without_the_mail_client()
+    {
+        var host = TestHost.Load();
+        var timeline = host.Timelines.Create(Type, "Mail");
+
+        var (result, error) = host.LoadDayView(timeline, new DateTime(2024, 5, 1), new DateTime(2024, 5, 2));
+
+        Assert.Null(result);
+        Assert.NotNull(error);
+    }
+}
