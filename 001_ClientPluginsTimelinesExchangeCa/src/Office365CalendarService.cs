@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 

@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Folders;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Time;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -25,10 +25,10 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
     }
 
     public void BeginLoad(
-        Dictionary<Oblatix.ManicTime.Plugins.Timelines.Timeline, object> timelinesWithTimestamps,
+        Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, object> timelinesWithTimestamps,
         DateTime fromLocalTime,
         DateTime toLocalTime,
-        Action<Dictionary<Oblatix.ManicTime.Plugins.Timelines.Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        Action<Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, DayViewLoadResult>, Exception> onLoadComplete)
     {
         // Loading runs on a worker thread, so onLoadComplete is called off the calling thread,
         // once per timeline.

@@ -1,6 +1,12 @@
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -18,5 +24,27 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
         private const string ResourceKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+        public GoogleCalendarPlugin(ITranslator translator,
+                                    ITimelineTypeRegistry timelineTypeRegistry,
+                                    ISourceTypeRegistry sourceTypeRegistry,
+                                    PluginContext pluginContext,
+                                    GoogleCalendarDayViewLoader loader,
+                                    Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+                                    GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(ResourceKey))
+                .WithAllowMultipleInstances(true);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(TimelineTypeName, () =>
+                new GoogleCalendarTimeline(timelineType, SourceTypeName, TimelineTypeName, tl => tl.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(ResourceKey), 3)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
+        }
     }
 }

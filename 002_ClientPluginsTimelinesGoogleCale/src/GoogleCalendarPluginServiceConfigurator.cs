@@ -1,6 +1,7 @@
 using global::ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -25,6 +26,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarImporter>();
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["ClientPlugins.Timelines.OutlookCalendar", "Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
+    public static readonly string[] Parts = ["ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 
@@ -100,10 +100,15 @@ public class PluginHost
 
     public TimelineRegistry Timelines => Services.GetRequiredService<TimelineRegistry>();
 
-    /// <summary>A timeline of the type from the registered factory, its properties filled from JSON.</summary>
+    /// <summary>A timeline of the type from the registered factory, its key and properties filled from JSON.</summary>
     public Timeline CreateTimeline(string type, Dictionary<string, JsonElement> properties)
     {
         var timeline = Timelines.Create(type, null);
+        // The key is the stored timeline's own, not one of its properties.
+        if (properties.Remove("TimelineKey", out var timelineKey))
+        {
+            timeline.TimelineKey = timelineKey.GetString();
+        }
         foreach (var (key, value) in properties)
         {
             timeline.Properties[key] = value;

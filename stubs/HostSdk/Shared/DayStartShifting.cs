@@ -27,3 +27,35 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
     }
 }
+
+namespace Finkit.ManicTime.Shared.Time
+{
+    using Finkit.ManicTime.Shared.DayStartShifting;
+
+    public static class DayStartShift
+    {
+        public static IDayStartShift GetInstance(GlobalAppSettings settings) => new ConfiguredDayStartShift(settings.GetSnapshot().GetDayStartShift());
+    }
+
+    public interface IDayStartShift
+    {
+        TimeSpan DayStartShift(TimeSpan dayLength);
+    }
+
+    internal class ConfiguredDayStartShift(TimeSpan shift) : IDayStartShift
+    {
+        /// <summary>
+        /// The UTC offset at which a day of this length starts at the configured time: the shift
+        /// taken back, kept within half a day either way.
+        /// </summary>
+        public TimeSpan DayStartShift(TimeSpan dayLength)
+        {
+            var offset = -shift;
+            while (offset <= -dayLength / 2)
+            {
+                offset += dayLength;
+            }
+            return offset;
+        }
+    }
+}

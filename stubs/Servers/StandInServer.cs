@@ -1,0 +1,28 @@
+// Starts a stand-in server on loopback; the data file given at its start is what it answers from.
+using System.Text.Json.Nodes;
+
+namespace Servers;
+
+public static class StandInServer
+{
+    /// <summary>Starts the server (port 0: a free one) and returns it; its first URL is its base address.</summary>
+    public static WebApplication Start(string url, Action<WebApplication> map, Action<WebApplicationBuilder> configure = null)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls(url);
+        configure?.Invoke(builder);
+        var app = builder.Build();
+        map(app);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
+    }
+
+    public static string BaseAddress(this WebApplication app) => app.Urls.First().TrimEnd('/') + "/";
+
+    public static JsonNode ReadData(string dataFile) => JsonNode.Parse(File.ReadAllText(dataFile));
+
+    /// <summary>Whether the request carries a bearer token, as the real services ask.</summary>
+    public static bool HasBearerToken(this HttpRequest request) =>
+        request.Headers.Authorization.ToString() is var value && value.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && value.Length > 7;
+}
