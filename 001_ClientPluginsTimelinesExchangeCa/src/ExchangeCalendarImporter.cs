@@ -120,7 +120,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// <summary>
         /// This is the fallback group with a fixed name, source ID and gray color (128, 128, 128).
         /// </summary>
-        private static Group SetupMainGroup(this Group group)
+        internal static Group SetupMainGroup(this Group group)
         {
             group.DisplayName = "ExchangeCalendar";
             group.DisplayKey = group.DisplayName;

@@ -1,7 +1,10 @@
 // The host stand-in's loading: joins the parts the way the host does, and no more.
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
@@ -21,7 +24,7 @@ namespace Host;
 
 public class PluginHost
 {
-    public static readonly string[] Parts = ["ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
+    public static readonly string[] Parts = ["ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.BluebeamRevu", "Plugins.Brave", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor"];
 
     public IServiceProvider Services { get; }
 
@@ -52,6 +55,8 @@ public class PluginHost
         services.AddSingleton<ITimelineFactory>(registry);
         services.AddSingleton<ITimelineEntityFactory>(registry);
         services.AddSingleton<ITranslator, Translator>();
+        services.AddSingleton<TimelinesMessageClient>();
+        services.AddSingleton<IPE, PE>();
         services.AddLogging(logging => logging.AddConsole(console => console.LogToStandardErrorThreshold = LogLevel.Trace));
         Services = services.BuildServiceProvider();
         foreach (var (assembly, context) in contexts)
@@ -112,6 +117,12 @@ public class PluginHost
         foreach (var (key, value) in properties)
         {
             timeline.Properties[key] = value;
+        }
+        // The Exchange calendar works with the signed-in user's credentials, restored from the
+        // timeline as its wizard's edit path restores them.
+        if (timeline is ExchangeCalendarTimeline { AccessToken: not null } exchangeTimeline)
+        {
+            Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
         }
         return timeline;
     }

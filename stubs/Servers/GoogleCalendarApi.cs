@@ -14,16 +14,8 @@ public static class GoogleCalendarApi
         var calendars = StandInServer.ReadData(dataFile)["calendars"]!.AsArray();
         return StandInServer.Start(url, app =>
         {
-            app.Use(async (context, next) =>
-            {
-                if (!context.Request.HasBearerToken())
-                {
-                    context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-                    return;
-                }
-                await next();
-            });
-            app.MapGet("/users/me/calendarList", () => Results.Text(new JsonObject
+            app.RequireBearerToken();
+            app.MapGet("/users/me/calendarList", () => StandInServer.Json(new JsonObject
             {
                 ["items"] = new JsonArray(calendars.Select(c => (JsonNode)new JsonObject
                 {
@@ -31,7 +23,7 @@ public static class GoogleCalendarApi
                     ["summary"] = c["summary"]!.GetValue<string>(),
                     ["backgroundColor"] = c["backgroundColor"]?.GetValue<string>()
                 }).ToArray())
-            }.ToJsonString(), "application/json"));
+            }));
             app.MapGet("/calendars/{id}/events", (string id, string timeMin, string timeMax, bool? singleEvents, int? maxResults, int? pageToken) =>
             {
                 var calendar = calendars.FirstOrDefault(c => c!["id"]!.GetValue<string>() == id);
@@ -51,7 +43,7 @@ public static class GoogleCalendarApi
                 {
                     page["nextPageToken"] = (skip + take).ToString(CultureInfo.InvariantCulture);
                 }
-                return Results.Text(page.ToJsonString(), "application/json");
+                return StandInServer.Json(page);
             });
         });
     }

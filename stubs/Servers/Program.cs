@@ -1,9 +1,9 @@
-// Starts one stand-in server: dotnet run --project stubs/Servers -- google DATA.json [URL]
+// Starts one stand-in server: dotnet run --project stubs/Servers -- google|graph DATA.json [URL]
 using Servers;
 
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: google DATA.json [URL]");
+    Console.Error.WriteLine("usage: google|graph DATA.json [URL]");
     return 2;
 }
 
@@ -11,6 +11,7 @@ var url = args.ElementAtOrDefault(2) ?? "http://127.0.0.1:0";
 var app = args[0] switch
 {
     "google" => GoogleCalendarApi.Start(args[1], url),
+    "graph" => GraphApi.Start(args[1], url),
     _ => throw new ArgumentException($"unknown server {args[0]}")
 };
 Console.WriteLine(app.BaseAddress());

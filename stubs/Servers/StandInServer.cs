@@ -22,7 +22,17 @@ public static class StandInServer
 
     public static JsonNode ReadData(string dataFile) => JsonNode.Parse(File.ReadAllText(dataFile));
 
-    /// <summary>Whether the request carries a bearer token, as the real services ask.</summary>
-    public static bool HasBearerToken(this HttpRequest request) =>
-        request.Headers.Authorization.ToString() is var value && value.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && value.Length > 7;
+    /// <summary>Refuses a request that carries no bearer token, as the real services do.</summary>
+    public static void RequireBearerToken(this WebApplication app) => app.Use(async (context, next) =>
+    {
+        var value = context.Request.Headers.Authorization.ToString();
+        if (!value.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || value.Length <= 7)
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
+        await next();
+    });
+
+    public static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
 }

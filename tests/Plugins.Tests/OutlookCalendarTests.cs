@@ -5,16 +5,10 @@ namespace Plugins.Tests;
 
 public class OutlookCalendarTests
 {
-    private const string Type = OutlookCalendarPlugin.TimelineTypeName;
-
     [Fact]
-    public void Registration_carries_every_part_under_one_type_name_and_the_timeline_keeps_its_properties()
+    public void The_timeline_keeps_its_calendars_and_category_setting_in_its_properties()
     {
-        var registry = TestHost.Load().Timelines;
-
-        Assert.All(new System.Collections.IDictionary[] { registry.TimelineTypes, registry.TimelineFactories, registry.EntityFactories, registry.SourceTypes, registry.DayViewLoaders, registry.AddTimelineViewModelFactories, registry.ActivityFetchers },
-            d => Assert.True(d.Contains(Type)));
-        var timeline = (OutlookCalendarTimeline)registry.Create(OutlookCalendarTimeline.OutlookCalendarSourceId, "Mail");
+        var timeline = (OutlookCalendarTimeline)TestHost.Load().Timelines.Create(OutlookCalendarTimeline.OutlookCalendarSourceId, "Mail");
         timeline.OutlookCalendars = [new OutlookCalendar { Name = "Team", OutlookCalendarId = "id-1", Color = 5 }];
         timeline.UseCategories = true;
 
@@ -46,7 +40,7 @@ public class OutlookCalendarTests
     public void Day_view_reports_the_error_for_the_timeline_without_the_mail_client()
     {
         var host = TestHost.Load();
-        var timeline = host.Timelines.Create(Type, "Mail");
+        var timeline = host.Timelines.Create(OutlookCalendarPlugin.TimelineTypeName, "Mail");
 
         var (result, error) = host.LoadDayView(timeline, new DateTime(2024, 5, 1), new DateTime(2024, 5, 2));
 

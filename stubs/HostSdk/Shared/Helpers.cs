@@ -64,6 +64,15 @@ namespace Finkit.ManicTime.Shared.Helpers
     public static class ColorHelper
     {
         public static int RgbValuesToColor(byte red, byte green, byte blue) => unchecked((int)0xFF000000) | red << 16 | green << 8 | blue;
+
+        /// <summary>"#rrggbb" (or "rrggbb") packed.</summary>
+        public static int ToRgb(string hexColor) =>
+            unchecked((int)0xFF000000) | Convert.ToInt32(hexColor.TrimStart('#'), 16);
+    }
+
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset time) => time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static class RandomColorGenerator
