@@ -15,7 +15,7 @@ public class ExchangeCalendarService
         binding.Security.Mode = BasicHttpSecurityMode.Transport;
         binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 
-        var endpointAddress = new EndpointAddress(new Uri("https://exchange.corp.example/EWS/Exchange.asmx"));
+        var endpointAddress = new EndpointAddress(new Uri(Environment.GetEnvironmentVariable("EWS_URL") ?? "https://exchange.corp.example/EWS/Exchange.asmx"));
         var service = new Exchange365WS.ExchangeServicePortTypeClient(binding, endpointAddress);
         service.ClientCredentials.UserName.UserName = username;
         service.ClientCredentials.UserName.Password = password;
