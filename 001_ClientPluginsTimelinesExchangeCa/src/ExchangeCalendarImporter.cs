@@ -87,15 +87,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // events skip this check because they take from/to directly.
                     if (!calItem.IsAllDay && startEnd == null) continue;
 
-                    var activity = getNewActivity();
-                    activity.SourceId = calItem.Id;
-                    // Example: subject "Sync", location "Room 2", categories A and B gives "Sync
-                    // (Room 2) [A // B]".
-                    activity.DisplayName = calItem.Subject + (!string.IsNullOrEmpty(calItem.Location?.DisplayName) ? $" ({calItem.Location.DisplayName})" : "")
-                                               + (calItem.Categories != null && calItem.Categories.Count > 0 ? $" [{string.Join(" // ", calItem.Categories)}]" : "");
-                    activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calItem.Subject);
-                    activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calItem.Subject);
-                    activity.Group = group;
+                    var activity = calItem.ToActivity(getNewActivity, group);
 
                     if (calItem.IsAllDay)
                     {
@@ -115,6 +107,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
 
             return result.ToArray();
+        }
+
+        internal static Activity ToActivity(this CalendarItem calItem, Func<Activity> getNewActivity, Group group)
+        {
+            var activity = getNewActivity();
+            activity.SourceId = calItem.Id;
+            // Example: subject "Sync", location "Room 2", categories A and B gives "Sync
+            // (Room 2) [A // B]".
+            activity.DisplayName = calItem.Subject + (!string.IsNullOrEmpty(calItem.Location?.DisplayName) ? $" ({calItem.Location.DisplayName})" : "")
+                                       + (calItem.Categories != null && calItem.Categories.Count > 0 ? $" [{string.Join(" // ", calItem.Categories)}]" : "");
+            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calItem.Subject);
+            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calItem.Subject);
+            activity.Group = group;
+            return activity;
         }
 
         /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -38,13 +36,7 @@ public class Office365EventsFetcher
             foreach (var element in DataAccessApi.GetPages(_credentials.AccessToken, "me/events").ToBlockingEnumerable())
             {
                 var calItem = element.Deserialize<CalendarItem>(DataAccessApi.JsonOptions);
-                var activity = _activityFactory();
-                activity.SourceId = calItem.Id;
-                activity.DisplayName = calItem.Subject + (!string.IsNullOrEmpty(calItem.Location?.DisplayName) ? $" ({calItem.Location.DisplayName})" : "")
-                                           + (calItem.Categories != null && calItem.Categories.Count > 0 ? $" [{string.Join(" // ", calItem.Categories)}]" : "");
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calItem.Subject);
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calItem.Subject);
-                activity.Group = group;
+                var activity = calItem.ToActivity(_activityFactory, group);
                 activity.StartTime = calItem.Start.ToTimeZone(TimeZoneInfo.Local);
                 activity.EndTime = calItem.End.ToTimeZone(TimeZoneInfo.Local);
                 activity.IsActive = !calItem.IsAllDay;
