@@ -11,7 +11,7 @@ namespace Plugins.Tests;
 /// <summary>The importer's legacy path (user name and password) against the EWS stand-in over HTTPS.</summary>
 public class ExchangeLegacyTests
 {
-    [DllImport("libc", EntryPoint = "setenv")]
+    [DllImport("libc.so.6", EntryPoint = "setenv")]
     private static extern int SetProcessEnvironmentVariable(string name, string value, int overwrite);
 
     static ExchangeLegacyTests()

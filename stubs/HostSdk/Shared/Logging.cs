@@ -1,13 +1,10 @@
-// Stand-in for the host's application log: writes each entry as a line to Writer (standard error by default).
-using System.IO;
+// Stand-in for the host's application log: writes each entry as a line to standard error.
 using System.Text.RegularExpressions;
 
 namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog
     {
-        public static TextWriter Writer { get; set; } = Console.Error;
-
         public static void WriteInfo(string message, params object[] args) => Write("INFO", message, args);
 
         public static void WriteError(string message, params object[] args) => Write("ERROR", message, args);
@@ -19,10 +16,7 @@ namespace Finkit.ManicTime.Shared.Logging
             // Placeholders, positional ({0}) or named ({name}), take the arguments in order.
             var index = 0;
             var text = args.Length == 0 ? message : Regex.Replace(message, @"\{[^{}]+\}", m => index < args.Length ? $"{args[index++]}" : m.Value);
-            lock (Writer)
-            {
-                Writer.WriteLine($"{DateTime.Now:O} {level} {text}");
-            }
+            Console.Error.WriteLine($"{DateTime.Now:O} {level} {text}");
         }
     }
 }
