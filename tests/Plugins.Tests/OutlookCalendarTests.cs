@@ -1,3 +1,4 @@
+using System.Text.Json;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins.Groups;
 
@@ -6,15 +7,14 @@ namespace Plugins.Tests;
 public class OutlookCalendarTests
 {
     [Fact]
-    public void The_timeline_keeps_its_calendars_and_category_setting_in_its_properties()
+    public void The_timeline_reads_its_calendars_and_category_setting_from_its_stored_properties()
     {
-        var timeline = (OutlookCalendarTimeline)TestHost.Load().Timelines.Create(OutlookCalendarTimeline.OutlookCalendarSourceId, "Mail");
-        timeline.OutlookCalendars = [new OutlookCalendar { Name = "Team", OutlookCalendarId = "id-1", Color = 5 }];
-        timeline.UseCategories = true;
+        var properties = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("""{ "OutlookCalendars": [ { "Name": "Team", "OutlookCalendarId": "id-1", "Color": 5 } ], "UseCategories": true }""");
 
-        Assert.Equal("id-1", Assert.Single(timeline.OutlookCalendars).OutlookCalendarId);
+        var timeline = (OutlookCalendarTimeline)TestHost.Load().CreateTimeline(OutlookCalendarTimeline.OutlookCalendarSourceId, properties);
+
+        Assert.Equal(("Team", "id-1", 5), Assert.Single(timeline.OutlookCalendars) is var c ? (c.Name, c.OutlookCalendarId, c.Color) : default);
         Assert.True(timeline.UseCategories);
-        Assert.Equal(2, timeline.Properties.Count);
     }
 
     [Fact]
