@@ -36,10 +36,17 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private static readonly HttpClient HttpClient = new();
 
         private readonly FileDataStore _dataStore;
+        private readonly GoogleAuthorizationCodeFlow _flow;
 
         public GoogleCalendarService(string contentDir)
         {
             _dataStore = new FileDataStore(contentDir, true);
+            _flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+            {
+                ClientSecrets = Secrets,
+                Scopes = Scopes,
+                DataStore = _dataStore
+            });
         }
 
         /// <summary>
@@ -66,41 +73,38 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             foreach (var calendar in (await GetCalendars(timelineKey)).Where(c => calendarIds.Contains(c.GetProperty("id").GetString())))
             {
                 var id = calendar.GetProperty("id").GetString();
-                var events = new List<GoogleCalendarEvent>();
-                string pageToken = null;
-                do
-                {
-                    var page = await Get(timelineKey, $"calendars/{Uri.EscapeDataString(id)}/events?singleEvents=true&orderBy=startTime" +
-                        $"&timeMin={Uri.EscapeDataString(ToRfc3339(from))}&timeMax={Uri.EscapeDataString(ToRfc3339(to))}" +
-                        (pageToken == null ? "" : $"&pageToken={Uri.EscapeDataString(pageToken)}"));
-                    events.AddRange(page.GetProperty("items").EnumerateArray().Select(ToEvent));
-                    pageToken = page.TryGetProperty("nextPageToken", out var next) ? next.GetString() : null;
-                } while (pageToken != null);
+                var events = await GetPages(timelineKey, $"calendars/{Uri.EscapeDataString(id)}/events?singleEvents=true&orderBy=startTime" +
+                    $"&timeMin={Uri.EscapeDataString(ToRfc3339(from))}&timeMax={Uri.EscapeDataString(ToRfc3339(to))}");
 
                 result.Add(new GoogleCalendarWithEvents
                 {
                     Id = id,
                     Title = calendar.GetProperty("summary").GetString(),
                     Color = ToColor(calendar.TryGetProperty("backgroundColor", out var color) ? color.GetString() : null),
-                    CalendarEvents = events.ToArray()
+                    CalendarEvents = events.Select(ToEvent).ToArray()
                 });
             }
 
             return result.ToArray();
         }
 
-        private async Task<JsonElement[]> GetCalendars(string timelineKey)
+        private Task<JsonElement[]> GetCalendars(string timelineKey) => GetPages(timelineKey, "users/me/calendarList");
+
+        /// <summary>
+        /// Every item of a list, following the next-page tokens.
+        /// </summary>
+        private async Task<JsonElement[]> GetPages(string timelineKey, string relativeUri)
         {
-            var calendars = new List<JsonElement>();
+            var items = new List<JsonElement>();
             string pageToken = null;
             do
             {
-                var page = await Get(timelineKey, "users/me/calendarList" + (pageToken == null ? "" : $"?pageToken={Uri.EscapeDataString(pageToken)}"));
-                calendars.AddRange(page.GetProperty("items").EnumerateArray());
+                var page = await Get(timelineKey, relativeUri + (pageToken == null ? "" : (relativeUri.Contains('?') ? "&" : "?") + $"pageToken={Uri.EscapeDataString(pageToken)}"));
+                items.AddRange(page.GetProperty("items").EnumerateArray());
                 pageToken = page.TryGetProperty("nextPageToken", out var next) ? next.GetString() : null;
             } while (pageToken != null);
 
-            return calendars.ToArray();
+            return items.ToArray();
         }
 
         private async Task<JsonElement> Get(string timelineKey, string relativeUri)
@@ -117,15 +121,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         private async Task<string> GetAccessToken(string timelineKey)
         {
-            var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
-            {
-                ClientSecrets = Secrets,
-                Scopes = Scopes,
-                DataStore = _dataStore
-            });
-            var token = await flow.LoadTokenAsync(timelineKey, CancellationToken.None)
+            var token = await _flow.LoadTokenAsync(timelineKey, CancellationToken.None)
                         ?? throw new InvalidOperationException($"No Google sign-in is stored for timeline {timelineKey}.");
-            return await new UserCredential(flow, timelineKey, token).GetAccessTokenForRequestAsync();
+            return await new UserCredential(_flow, timelineKey, token).GetAccessTokenForRequestAsync();
         }
 
         private static string ToRfc3339(DateTime time) => new DateTimeOffset(time).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
@@ -157,9 +155,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// "#rrggbb" packed as the host packs colours; no colour gives gray.
         /// </summary>
         private static int ToColor(string hex) =>
-            string.IsNullOrEmpty(hex)
-                ? ColorHelper.RgbValuesToColor(128, 128, 128)
-                : ColorHelper.RgbValuesToColor(Convert.ToByte(hex.Substring(1, 2), 16), Convert.ToByte(hex.Substring(3, 2), 16), Convert.ToByte(hex.Substring(5, 2), 16));
+            string.IsNullOrEmpty(hex) ? ColorHelper.RgbValuesToColor(128, 128, 128) : ColorHelper.ToRgb(hex);
     }
 
     public class GoogleCalendarListItem

@@ -1,5 +1,6 @@
 // Stand-in for the host's shared helpers: the members the parts call.
 using System.IO;
+
 namespace Finkit.ManicTime.Shared.Helpers
 {
     public static class StringExtensions
@@ -7,10 +8,7 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static bool IsAnyOfIgnoringCase(this string value, IEnumerable<string> candidates) =>
             candidates.Any(c => string.Equals(value, c, StringComparison.OrdinalIgnoreCase));
     }
-}
 
-namespace Finkit.ManicTime.Shared.Helpers
-{
     public static class IOHelper
     {
         /// <summary>Runs the action, trying again a few times while the file is in use.</summary>
@@ -30,18 +28,7 @@ namespace Finkit.ManicTime.Shared.Helpers
             }
         }
     }
-}
 
-namespace Finkit.ManicTime.Shared
-{
-    public static class ObjectExtensions
-    {
-        public static bool IsAnyOf<T>(this T value, params T[] candidates) => candidates.Contains(value);
-    }
-}
-
-namespace Finkit.ManicTime.Shared.Helpers
-{
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
@@ -90,6 +77,19 @@ namespace Finkit.ManicTime.Shared.Helpers
     }
 }
 
+namespace Finkit.ManicTime.Shared
+{
+    public static class ObjectExtensions
+    {
+        public static bool IsAnyOf<T>(this T value, params T[] candidates) => candidates.Contains(value);
+    }
+
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+}
+
 namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
 {
     public static class PluginDescriptionExtensions
@@ -99,13 +99,5 @@ namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
 
         public static string GetPluginDetailsDescription(this string displayName, string description) =>
             string.IsNullOrEmpty(description) ? displayName : description;
-    }
-}
-
-namespace Finkit.ManicTime.Shared
-{
-    public static class Clock
-    {
-        public static DateTime Now() => DateTime.Now;
     }
 }
