@@ -26,7 +26,7 @@ public class Office365EventsFetcher
 
     /// <summary>
     /// Every event, all pages, as an activity in the main group, in local time; all-day events
-    /// are inactive, as the importer makes them.
+    /// keep their dates as local midnights and are inactive, as the importer makes them.
     /// </summary>
     public IEnumerable<Activity> Activities
     {
@@ -37,8 +37,8 @@ public class Office365EventsFetcher
             {
                 var calItem = element.Deserialize<CalendarItem>(DataAccessApi.JsonOptions);
                 var activity = calItem.ToActivity(_activityFactory, group);
-                activity.StartTime = calItem.Start.ToTimeZone(TimeZoneInfo.Local);
-                activity.EndTime = calItem.End.ToTimeZone(TimeZoneInfo.Local);
+                activity.StartTime = calItem.IsAllDay ? calItem.Start.DateTime : calItem.Start.ToTimeZone(TimeZoneInfo.Local);
+                activity.EndTime = calItem.IsAllDay ? calItem.End.DateTime : calItem.End.ToTimeZone(TimeZoneInfo.Local);
                 activity.IsActive = !calItem.IsAllDay;
                 yield return activity;
             }

@@ -9,6 +9,7 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -114,9 +115,10 @@ public class PluginHost
         {
             timeline.TimelineKey = timelineKey.GetString();
         }
+        // Text is stored as text, as the parts read it (the Exchange importer casts its user name and password).
         foreach (var (key, value) in properties)
         {
-            timeline.Properties[key] = value;
+            timeline.Properties[key] = value.ValueKind == JsonValueKind.String ? value.GetString() : value;
         }
         // The Exchange calendar works with the signed-in user's credentials, restored from the
         // timeline as its wizard's edit path restores them.
@@ -144,4 +146,16 @@ public class PluginHost
     /// <summary>The registered activity fetcher's activities for the days from to to (day numbers).</summary>
     public IEnumerable<Activity> FetchActivities(Timeline timeline, int from, int to) =>
         Timelines.ActivityFetchers[timeline.TimelineType.Name].Enumerate(timeline, from, to, null, DefaultNodeBehavior.Include);
+
+    /// <summary>
+    /// The host's call of the Exchange importer: groups and activities from the registered entity
+    /// factory for the timeline, the registered calendar service. The stand-in keeps no encrypted
+    /// settings, so the stored password is handed through as it is.
+    /// </summary>
+    public Activity[] Import(ExchangeCalendarTimeline timeline, DateTime from, DateTime to, TimeSpan dayStartShift)
+    {
+        var entities = Services.GetRequiredService<ITimelineEntityFactory>();
+        return ExchangeCalendarImporter.GetEvents(timeline, () => entities.Create<Group>(timeline), () => entities.Create<Activity>(timeline), from, to,
+            Services.GetRequiredService<Office365CalendarService>(), password => password, dayStartShift);
+    }
 }

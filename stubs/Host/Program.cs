@@ -1,6 +1,7 @@
 // The host stand-in's start: loads the parts, runs one command and prints what comes back.
 using System.Globalization;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -44,9 +45,22 @@ switch (args.FirstOrDefault())
         }
         return 0;
     case "timeline":
-        var timeline = host.CreateTimeline(Option("type"), JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(Option("properties"))));
+    case "import":
+        var import = args[0] == "import";
+        var timeline = host.CreateTimeline(import ? ExchangeCalendarLoaderPluginConstants.TimelineTypeName : Option("type"), JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(Option("properties"))));
         var (from, to) = (DateOnly.Parse(Option("from"), CultureInfo.InvariantCulture).DayNumber, DateOnly.Parse(Option("to"), CultureInfo.InvariantCulture).DayNumber);
         var shift = host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift();
+        if (import)
+        {
+            // The importer keeps an all-day event only on the day its from starts: one call a day,
+            // ending at the day's end or the range's, whichever comes first.
+            for (var day = from; day <= Math.Max(from, to); day++)
+            {
+                Console.WriteLine($"{DateOnly.FromDayNumber(day):yyyy-MM-dd}:");
+                Print(() => host.Import((ExchangeCalendarTimeline)timeline, day.AsStartDateTime(shift), Math.Min(day, to).AsEndDateTime(shift), shift));
+            }
+            return 0;
+        }
         var (dayView, error) = host.LoadDayView(timeline, from.AsStartDateTime(shift), to.AsEndDateTime(shift));
         Console.WriteLine("day view:");
         Print(() => error == null ? dayView?.Activities ?? [] : throw error);
@@ -56,6 +70,7 @@ switch (args.FirstOrDefault())
     default:
         Console.Error.WriteLine("usage: document --process NAME --title TITLE [--major N] [--pid N] [--hwnd H] | status --process NAME --major N --hwnd H");
         Console.Error.WriteLine("       | timeline --type TYPE --properties FILE.json --from YYYY-MM-DD --to YYYY-MM-DD");
+        Console.Error.WriteLine("       | import --properties FILE.json --from YYYY-MM-DD --to YYYY-MM-DD");
         Console.Error.WriteLine("       options: [--data DIR] [--desktop FILE.json] [--setting KEY=VALUE]...");
         return 2;
 }

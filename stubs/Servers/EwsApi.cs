@@ -1,7 +1,8 @@
 // Stand-in for Exchange Web Services: FindItem with a calendar view, over HTTPS with basic
 // authentication, from a JSON data file:
 // { "username", "password", "items": [ { "id", "subject", "start", "end", "isAllDayEvent", "location", "categories" } ] }.
-// Wrong credentials or a bad request get an EWS error response.
+// Wrong credentials get 401; a bad request or a view that ends before it starts gets an EWS error
+// response. A StartDate or EndDate without an offset is UTC.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -24,14 +25,10 @@ public static class EwsApi
         return StandInServer.Start(url, app => app.MapPost("/EWS/Exchange.asmx", async (HttpRequest request) =>
         {
             var authorization = request.Headers.Authorization.ToString();
-            if (!authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            if (!authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase) || Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..])) != credentials)
             {
                 request.HttpContext.Response.Headers.WWWAuthenticate = "Basic realm=\"EWS\"";
                 return Results.Unauthorized();
-            }
-            if (Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..])) != credentials)
-            {
-                return Error("ErrorAccessDenied", "The user name or password is not correct.");
             }
 
             XElement view;
@@ -44,17 +41,21 @@ public static class EwsApi
                 return Error("ErrorInvalidRequest", "The request is invalid.");
             }
 
-            var (start, end) = ((DateTimeOffset)view.Attribute("StartDate")!, (DateTimeOffset)view.Attribute("EndDate")!);
+            var (start, end) = (Time((string)view.Attribute("StartDate")), Time((string)view.Attribute("EndDate")));
+            if (end < start)
+            {
+                return Error("ErrorCalendarEndDateIsEarlierThanStartDate", "EndDate is earlier than StartDate.");
+            }
             var max = (int?)view.Attribute("MaxEntriesReturned") ?? int.MaxValue;
-            var found = items.Where(i => Time(i["start"]) < end && Time(i["end"]) > start).OrderBy(i => Time(i["start"])).ToList();
+            var found = items.Where(i => Time((string)i["start"]) < end && Time((string)i["end"]) > start).OrderBy(i => Time((string)i["start"])).ToList();
             return Response("Success", "NoError", null, new XElement(M + "RootFolder",
                 new XAttribute("TotalItemsInView", found.Count), new XAttribute("IncludesLastItemInRange", found.Count <= max),
                 new XElement(T + "Items", found.Take(max).Select(i => new XElement(T + "CalendarItem",
                     new XElement(T + "ItemId", new XAttribute("Id", (string)i["id"]!), new XAttribute("ChangeKey", "1")),
                     new XElement(T + "Subject", (string)i["subject"]),
                     i["categories"] is { } categories ? new XElement(T + "Categories", categories.AsArray().Select(c => new XElement(T + "String", (string)c))) : null,
-                    new XElement(T + "Start", Time(i["start"]).UtcDateTime),
-                    new XElement(T + "End", Time(i["end"]).UtcDateTime),
+                    new XElement(T + "Start", Time((string)i["start"]).UtcDateTime),
+                    new XElement(T + "End", Time((string)i["end"]).UtcDateTime),
                     new XElement(T + "IsAllDayEvent", (bool?)i["isAllDayEvent"] ?? false),
                     i["location"] is { } location ? new XElement(T + "Location", (string)location) : null)))));
         }), builder => builder.WebHost.UseKestrelHttpsConfiguration().ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate)));
@@ -73,7 +74,7 @@ public static class EwsApi
         return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
     }
 
-    private static DateTimeOffset Time(System.Text.Json.Nodes.JsonNode time) => DateTimeOffset.Parse((string)time!, CultureInfo.InvariantCulture);
+    private static DateTimeOffset Time(string time) => DateTimeOffset.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 
     private static IResult Error(string code, string text) => Response("Error", code, text, null);
 

@@ -1,7 +1,8 @@
 // Stand-in for the Google Calendar API (v3): the calendar list and a calendar's events, from a
-// JSON data file: { "calendars": [ { "id", "summary", "backgroundColor", "events": [ event ] } ] },
+// JSON data file: { "token", "calendars": [ { "id", "summary", "backgroundColor", "events": [ event ] } ] },
 // each event as the API writes it (start/end with dateTime or date), optionally with a
-// "recurrence" of RRULE:FREQ=DAILY or WEEKLY with COUNT (and INTERVAL).
+// "recurrence" of RRULE:FREQ=DAILY or WEEKLY with COUNT (and INTERVAL). A request with another
+// bearer token than "token" gets 401.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -11,10 +12,11 @@ public static class GoogleCalendarApi
 {
     public static WebApplication Start(string dataFile, string url = "http://127.0.0.1:0")
     {
-        var calendars = StandInServer.ReadData(dataFile)["calendars"]!.AsArray();
+        var data = StandInServer.ReadData(dataFile);
+        var calendars = data["calendars"]!.AsArray();
         return StandInServer.Start(url, app =>
         {
-            app.RequireBearerToken();
+            app.RequireBearerToken((string)data["token"]);
             app.MapGet("/users/me/calendarList", () => StandInServer.Json(new JsonObject
             {
                 ["items"] = new JsonArray(calendars.Select(c => (JsonNode)new JsonObject

@@ -1,8 +1,8 @@
 // Stand-in for Microsoft Graph (v1.0), the signed-in user's calendars, from a JSON data file:
-// { "mailboxSettings": { "timeZone", "workingHours": { "daysOfWeek", "startTime", "endTime", "timeZone": { "name" } } },
+// { "token", "mailboxSettings": { "timeZone", "workingHours": { "daysOfWeek", "startTime", "endTime", "timeZone": { "name" } } },
 //   "calendars": [ { "id", "name", "hexColor", "isDefaultCalendar", "events": [ event ] } ] },
 // each event as Graph writes it (start/end: { "dateTime", "timeZone" }). Collections come in pages
-// of ten with an @odata.nextLink.
+// of ten with an @odata.nextLink. A request with another bearer token than "token" gets 401.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -18,7 +18,7 @@ public static class GraphApi
         var calendars = data["calendars"]!.AsArray().Select(c => c!).ToList();
         return StandInServer.Start(url, app =>
         {
-            app.RequireBearerToken();
+            app.RequireBearerToken((string)data["token"]);
             app.MapGet("/me/calendars", (HttpRequest request) => Page(request, calendars.Select(c =>
             {
                 var calendar = c.DeepClone().AsObject();

@@ -22,11 +22,11 @@ public static class StandInServer
 
     public static JsonNode ReadData(string dataFile) => JsonNode.Parse(File.ReadAllText(dataFile));
 
-    /// <summary>Refuses a request that carries no bearer token, as the real services do.</summary>
-    public static void RequireBearerToken(this WebApplication app) => app.Use(async (context, next) =>
+    /// <summary>Refuses a request whose bearer token is not the data file's one valid token, as the real services refuse a missing, invalid or expired one.</summary>
+    public static void RequireBearerToken(this WebApplication app, string token) => app.Use(async (context, next) =>
     {
         var value = context.Request.Headers.Authorization.ToString();
-        if (!value.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || value.Length <= 7)
+        if (!value.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || value[7..] != token)
         {
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;

@@ -25,6 +25,7 @@ public class GoogleCalendarTests
         var data = Path.Combine(TestHost.Root, "google.json");
         File.WriteAllText(data, new JsonObject
         {
+            ["token"] = "token",
             ["calendars"] = new JsonArray(
                 Calendar("Work",
                     Event("Standup", At(0, 9), At(0, 10), "RRULE:FREQ=DAILY;COUNT=2"),

@@ -11,8 +11,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         public static TimeSpan GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) =>
             snapshot.Get<string>(DayStartShiftKey) is { } text ? TimeSpan.Parse(text, System.Globalization.CultureInfo.InvariantCulture) : TimeSpan.Zero;
 
-        /// <summary>The time the day starts.</summary>
-        public static DateTime AsStartDateTime(this int day, TimeSpan dayStartShift) => DateOnly.FromDayNumber(day).ToDateTime(TimeOnly.MinValue) + dayStartShift;
+        /// <summary>The local time the day starts.</summary>
+        public static DateTime AsStartDateTime(this int day, TimeSpan dayStartShift) => DateOnly.FromDayNumber(day).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local) + dayStartShift;
 
         /// <summary>The time the next day starts.</summary>
         public static DateTime AsEndDateTime(this int day, TimeSpan dayStartShift) => AsStartDateTime(day + 1, dayStartShift);
