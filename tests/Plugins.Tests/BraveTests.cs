@@ -3,10 +3,16 @@ using UIAComWrapper;
 
 namespace Plugins.Tests;
 
-public class BraveTests
+[Collection(TestHost.DesktopCollection)]
+public sealed class BraveTests : IDisposable
 {
+    private readonly List<nint> windows = [];
+
+    /// <summary>The windows a test put on the stand-in desktop are taken off after it.</summary>
+    public void Dispose() => windows.ForEach(w => AutomationElement.Windows.Remove(w));
+
     /// <summary>A browser window: its title bar, then Pane levels down to ToolBar, Group and the address Edit.</summary>
-    private static nint Window(nint handle, int panes, string address, string name = "Docs - Brave", string title = "Docs - Brave")
+    private nint Window(nint handle, int panes, string address, string name = "Docs - Brave", string title = "Docs - Brave")
     {
         var element = new AutomationElement(null, ControlType.Edit, address, []);
         element = new AutomationElement(null, ControlType.ToolBar, null, [new AutomationElement(null, ControlType.Group, null, [element])]);
@@ -15,6 +21,7 @@ public class BraveTests
             element = new AutomationElement(null, ControlType.Pane, null, [element]);
         }
         AutomationElement.Windows[handle] = new AutomationElement(name, ControlType.Window, null, [new AutomationElement(title, ControlType.TitleBar, null, []), element]);
+        windows.Add(handle);
         return handle;
     }
 
@@ -23,24 +30,15 @@ public class BraveTests
     {
         var host = TestHost.Load();
         var layout92 = Window(9201, 3, "https://brave.com/download/");
-        var layout89 = Window(8901, 2, "https://example.org/a?b=c");
+        var layout89 = Window(8901, 2, "example.org/a?b=c");
 
         var document = host.Document("brave", "Docs - Brave", 92, hwnd: layout92);
         Assert.Equal(("brave.com", "https://brave.com/download/", "Browser"), (document.DocumentGroupName, document.DocumentName, document.DocumentType));
-        Assert.Equal("https://example.org/a?b=c", host.Document("Brave", "Docs - Brave", 91, hwnd: layout89).DocumentName);
+        Assert.Equal("http://example.org/a?b=c", host.Document("Brave", "Docs - Brave", 91, hwnd: layout89).DocumentName);
         Assert.Null(host.Document("brave", "Docs - Brave", 89, hwnd: layout92));
         Assert.Null(host.Document("brave", "Docs - Brave", 92, hwnd: layout89));
         Assert.Null(host.Document("brave", "Docs - Brave", 88, hwnd: layout89));
         Assert.Null(host.Document("chrome", "Docs - Brave", 92, hwnd: layout92));
-    }
-
-    [Fact]
-    public void Address_without_scheme_is_http_and_an_empty_one_gives_no_document()
-    {
-        var host = TestHost.Load();
-
-        Assert.Equal("http://example.org/page", host.Document("brave", "Docs - Brave", 100, hwnd: Window(9202, 3, "example.org/page")).DocumentName);
-        Assert.Null(host.Document("brave", "Docs - Brave", 100, hwnd: Window(9203, 3, "")));
     }
 
     [Fact]

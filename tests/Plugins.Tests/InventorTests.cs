@@ -3,6 +3,7 @@ using Host.Inventor;
 
 namespace Plugins.Tests;
 
+[Collection(TestHost.DesktopCollection)]
 public class InventorTests
 {
     [Fact]
@@ -10,17 +11,24 @@ public class InventorTests
     {
         var inventor = new InventorApplication { ActiveDocument = new InventorDocument { FullFileName = "/parts/Bracket.ipt" } };
         MarshalEx.RunningObjects["Inventor.Application"] = inventor;
-        var host = TestHost.Load();
+        try
+        {
+            var host = TestHost.Load();
 
-        var document = host.Document("Inventor", "Bracket");
-        Assert.Equal(("Bracket.ipt", "/parts/Bracket.ipt", "file"), (document.DocumentGroupName, document.DocumentName, document.DocumentType));
+            var document = host.Document("Inventor", "Bracket");
+            Assert.Equal(("Bracket.ipt", "/parts/Bracket.ipt", "file"), (document.DocumentGroupName, document.DocumentName, document.DocumentType));
 
-        inventor.Busy = true;
-        Assert.Equal("/parts/Bracket.ipt", host.Document("inventor", "Bracket").DocumentName);
-        Assert.Null(host.Document("inventor", "Housing"));
-        Assert.Null(host.Document("notepad", "Bracket"));
+            inventor.Busy = true;
+            Assert.Equal("/parts/Bracket.ipt", host.Document("inventor", "Bracket").DocumentName);
+            Assert.Null(host.Document("inventor", "Housing"));
+            Assert.Null(host.Document("notepad", "Bracket"));
 
-        MarshalEx.RunningObjects.Remove("Inventor.Application");
-        Assert.Null(host.Document("inventor", "Bracket"));
+            MarshalEx.RunningObjects.Remove("Inventor.Application");
+            Assert.Null(host.Document("inventor", "Bracket"));
+        }
+        finally
+        {
+            MarshalEx.RunningObjects.Remove("Inventor.Application");
+        }
     }
 }

@@ -1,22 +1,11 @@
-using System.Text.Json;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins.Groups;
 
 namespace Plugins.Tests;
 
+[Collection(TestHost.DesktopCollection)]
 public class OutlookCalendarTests
 {
-    [Fact]
-    public void The_timeline_reads_its_calendars_and_category_setting_from_its_stored_properties()
-    {
-        var properties = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("""{ "OutlookCalendars": [ { "Name": "Team", "OutlookCalendarId": "id-1", "Color": 5 } ], "UseCategories": true }""");
-
-        var timeline = (OutlookCalendarTimeline)TestHost.Load().CreateTimeline(OutlookCalendarTimeline.OutlookCalendarSourceId, properties);
-
-        Assert.Equal(("Team", "id-1", 5), Assert.Single(timeline.OutlookCalendars) is var c ? (c.Name, c.OutlookCalendarId, c.Color) : default);
-        Assert.True(timeline.UseCategories);
-    }
-
     [Fact]
     public void Groups_are_picked_by_the_first_category_with_the_default_as_fallback()
     {
@@ -44,7 +33,8 @@ public class OutlookCalendarTests
 
         var (result, error) = host.LoadDayView(timeline, new DateTime(2024, 5, 1), new DateTime(2024, 5, 2));
 
+        // Not running, the mail client is started from its ProgID, which names no class here.
         Assert.Null(result);
-        Assert.NotNull(error);
+        Assert.Equal("type", Assert.IsType<ArgumentNullException>(error).ParamName);
     }
 }

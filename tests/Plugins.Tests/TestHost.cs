@@ -8,6 +8,9 @@ static class TestHost
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("plugins-tests").FullName;
 
+    /// <summary>The test classes that use the stand-in desktop (its windows and running programs), run one after another.</summary>
+    public const string DesktopCollection = "Desktop";
+
     /// <summary>The user's LocalApplicationData, pointed into Root.</summary>
     public static readonly string LocalApplicationData = Path.Combine(Root, "local");
 

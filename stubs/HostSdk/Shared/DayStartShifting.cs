@@ -45,12 +45,12 @@ namespace Finkit.ManicTime.Shared.Time
     internal class ConfiguredDayStartShift(TimeSpan shift) : IDayStartShift
     {
         /// <summary>
-        /// The UTC offset at which a day of this length starts at the configured time: the shift
-        /// taken back, kept within half a day either way.
+        /// The UTC offset at which a day of this length starts at the configured time of this
+        /// machine's (standard) local time: its offset less the shift, kept above half a day back.
         /// </summary>
         public TimeSpan DayStartShift(TimeSpan dayLength)
         {
-            var offset = -shift;
+            var offset = TimeZoneInfo.Local.BaseUtcOffset - shift;
             while (offset <= -dayLength / 2)
             {
                 offset += dayLength;
