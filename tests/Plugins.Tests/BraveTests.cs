@@ -30,11 +30,11 @@ public sealed class BraveTests : IDisposable
     {
         var host = TestHost.Load();
         var layout92 = Window(9201, 3, "https://brave.com/download/");
-        var layout89 = Window(8901, 2, "example.org/a?b=c");
+        var layout89 = Window(8901, 2, "web.archive.org/web/2020/https://example.com/");
 
         var document = host.Document("brave", "Docs - Brave", 92, hwnd: layout92);
         Assert.Equal(("brave.com", "https://brave.com/download/", "Browser"), (document.DocumentGroupName, document.DocumentName, document.DocumentType));
-        Assert.Equal("http://example.org/a?b=c", host.Document("Brave", "Docs - Brave", 91, hwnd: layout89).DocumentName);
+        Assert.Equal("http://web.archive.org/web/2020/https://example.com/", host.Document("Brave", "Docs - Brave", 91, hwnd: layout89).DocumentName);
         Assert.Null(host.Document("brave", "Docs - Brave", 89, hwnd: layout92));
         Assert.Null(host.Document("brave", "Docs - Brave", 92, hwnd: layout89));
         Assert.Null(host.Document("brave", "Docs - Brave", 88, hwnd: layout89));

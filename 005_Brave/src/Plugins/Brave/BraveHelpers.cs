@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using UIAComWrapper;
 
 namespace Plugins.Brave;
@@ -22,7 +23,7 @@ public static class BraveHelpers
         }
 
         text = text.Trim();
-        if (!text.Contains("://"))
+        if (!Regex.IsMatch(text, "^[a-z][a-z0-9+.-]*://", RegexOptions.IgnoreCase))
         {
             text = "http://" + text;
         }
