@@ -9,13 +9,10 @@ public class AutomaticDestination
 {
     public AutomaticDestination(byte[] rawBytes, string sourceFile)
     {
-        SourceFile = sourceFile;
         DestListEntries = Encoding.UTF8.GetString(rawBytes)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(path => new DestListEntry { Path = path }).ToList();
     }
-
-    public string SourceFile { get; }
 
     public List<DestListEntry> DestListEntries { get; }
 }

@@ -26,7 +26,7 @@ public static class GoogleCalendarApi
                     ["backgroundColor"] = c["backgroundColor"]?.GetValue<string>()
                 }).ToArray())
             }));
-            app.MapGet("/calendars/{id}/events", (string id, string timeMin, string timeMax, bool? singleEvents, int? maxResults, int? pageToken) =>
+            app.MapGet("/calendars/{id}/events", (string id, string timeMin, string timeMax, bool? singleEvents, int? pageToken) =>
             {
                 var calendar = calendars.FirstOrDefault(c => c!["id"]!.GetValue<string>() == id);
                 if (calendar == null)
@@ -39,7 +39,7 @@ public static class GoogleCalendarApi
                     .SelectMany(e => singleEvents == true ? Expand(e!) : [e!.DeepClone()])
                     .Where(e => Time(e["start"]!) < max && Time(e["end"]!) > min)
                     .OrderBy(e => Time(e["start"]!)).ToList();
-                var (skip, take) = (pageToken ?? 0, maxResults ?? 250);
+                var (skip, take) = (pageToken ?? 0, 250);
                 var page = new JsonObject { ["items"] = new JsonArray(events.Skip(skip).Take(take).ToArray()) };
                 if (skip + take < events.Count)
                 {

@@ -41,10 +41,6 @@ namespace Exchange365WS
         [MessageBodyMember(Namespace = EwsNamespaces.Messages, Order = 0)]
         public FindItemType FindItem;
 
-        public FindItemRequest()
-        {
-        }
-
         /// <summary>
         /// The impersonation, culture, server version, time zone and management role headers are
         /// not used by this client and are not sent.
@@ -67,8 +63,7 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DateTimePrecisionType
     {
-        Seconds,
-        Milliseconds
+        Seconds
     }
 
     [XmlType(Namespace = EwsNamespaces.Messages)]
@@ -97,17 +92,13 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DefaultShapeNamesType
     {
-        IdOnly,
-        Default,
-        AllProperties
+        Default
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum ItemQueryTraversalType
     {
-        Shallow,
-        SoftDeleted,
-        Associated
+        Shallow
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
@@ -142,9 +133,7 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DistinguishedFolderIdNameType
     {
-        calendar,
-        contacts,
-        inbox
+        calendar
     }
 
     [XmlType(Namespace = EwsNamespaces.Messages)]
@@ -191,19 +180,12 @@ namespace Exchange365WS
     {
         [XmlElement("Items", typeof(ArrayOfRealItemsType))]
         public object Item { get; set; }
-
-        [XmlAttribute]
-        public int TotalItemsInView { get; set; }
-
-        [XmlAttribute]
-        public bool IncludesLastItemInRange { get; set; }
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
     public class ArrayOfRealItemsType
     {
         [XmlElement("CalendarItem", typeof(CalendarItemType))]
-        [XmlElement("Item", typeof(ItemType))]
         public ItemType[] Items { get; set; }
     }
 
@@ -224,9 +206,6 @@ namespace Exchange365WS
     {
         [XmlAttribute]
         public string Id { get; set; }
-
-        [XmlAttribute]
-        public string ChangeKey { get; set; }
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]

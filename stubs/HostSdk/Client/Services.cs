@@ -20,15 +20,15 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
     {
         private long lastTimestamp;
 
-        public Dictionary<string, Timeline> SavedTimelines { get; } = [];
+        private readonly Dictionary<string, Timeline> savedTimelines = [];
 
         /// <summary>Keeps the timeline and returns it with a new timestamp.</summary>
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (SavedTimelines)
+            lock (savedTimelines)
             {
                 timeline.Timestamp = ++lastTimestamp;
-                SavedTimelines[timeline.TimelineKey] = timeline;
+                savedTimelines[timeline.TimelineKey] = timeline;
             }
             return Task.FromResult(timeline);
         }

@@ -38,8 +38,6 @@ namespace Finkit.ManicTime.Common.Core
     public class DelegateCommand(Action execute)
     {
         public bool CanExecute { get; set; } = true;
-
-        public void Execute() => execute();
     }
 }
 
@@ -72,18 +70,19 @@ namespace Finkit.ManicTime.Client.Main.Views
     public class TimelineEditorWizardState
     {
         public Timeline EditedTimeline { get; set; }
-        public List<Timeline> AddedTimelines { get; } = [];
-        public List<Timeline> UpdatedTimelines { get; } = [];
 
-        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
+        public void AddTimeline(Timeline timeline)
+        {
+        }
 
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 
     public abstract class WizardModel<TState> : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        public event Action<MessageButtons> CloseRequested;
 
         public string Name { get; set; }
         public string HelpTopic { get; set; }
@@ -106,7 +105,9 @@ namespace Finkit.ManicTime.Client.Main.Views
         {
         }
 
-        protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
+        protected void OnCloseRequested(MessageButtons result)
+        {
+        }
 
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }

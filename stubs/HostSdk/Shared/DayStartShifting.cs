@@ -6,7 +6,7 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 {
     public static class WindowsDayStartShiftHelper
     {
-        public const string DayStartShiftKey = "DayStartShift";
+        private const string DayStartShiftKey = "DayStartShift";
 
         public static TimeSpan GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) =>
             snapshot.Get<string>(DayStartShiftKey) is { } text ? TimeSpan.Parse(text, System.Globalization.CultureInfo.InvariantCulture) : TimeSpan.Zero;

@@ -69,15 +69,9 @@ namespace Finkit.ManicTime.Plugins.Timelines
 {
     public class TimelineType(object spec, string name, Func<string> getDisplayName)
     {
-        public object Spec { get; } = spec;
         public string Name { get; } = name;
-        public bool AllowMultipleInstances { get; private set; }
 
-        public TimelineType WithAllowMultipleInstances(bool allowMultipleInstances)
-        {
-            AllowMultipleInstances = allowMultipleInstances;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allowMultipleInstances) => this;
 
         public string GetDefaultDisplayName() => getDisplayName();
     }
@@ -87,8 +81,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         private string displayName;
 
         public TimelineType TimelineType { get; } = timelineType;
-        public string TypeName { get; } = typeName;
-        public string GenericTypeName { get; } = genericTypeName;
         public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
         public string SourceAddress { get; set; }
         public string SourceTypeName { get; set; }

@@ -3,8 +3,7 @@ namespace Finkit.ManicTime.Shared.ManicTimeGrammar
 {
     public enum DefaultNodeBehavior
     {
-        Include,
-        Exclude
+        Include
     }
 }
 
@@ -17,8 +16,6 @@ namespace Finkit.ManicTime.Client.Views.DayView
     public class DayViewLoadResult(Activity[] activities, Folder[] folders, object state)
     {
         public Activity[] Activities { get; } = activities;
-        public Folder[] Folders { get; } = folders;
-        public object State { get; } = state;
     }
 
     public interface IDayViewLoader
@@ -45,29 +42,12 @@ namespace Finkit.ManicTime.Client.Plugins
     public class SourceType(string name, Func<string> getDisplayName, int order)
     {
         public string Name { get; } = name;
-        public int Order { get; } = order;
-        public string HelpTopic { get; private set; }
-        public string Icon32Path { get; private set; }
-        public Func<string> GetDisplayName { get; } = getDisplayName;
-        public Func<string> GetDescription { get; private set; }
 
-        public SourceType WithHelpTopic(string helpTopic)
-        {
-            HelpTopic = helpTopic;
-            return this;
-        }
+        public SourceType WithHelpTopic(string helpTopic) => this;
 
-        public SourceType WithIcon32Path(string icon32Path)
-        {
-            Icon32Path = icon32Path;
-            return this;
-        }
+        public SourceType WithIcon32Path(string icon32Path) => this;
 
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            GetDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 
     public interface ISourceTypeRegistry
