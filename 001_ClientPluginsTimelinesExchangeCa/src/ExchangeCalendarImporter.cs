@@ -170,6 +170,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // with the shifted day start.
                     if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime()) continue;
                 }
+                // A timed item of the extra fetched day starts at or after "to" and lies outside the
+                // range.
+                else if (item.Start.ToLocalTime() >= to) continue;
 
                 var activity = getNewActivity();
                 activity.SourceId = item.ItemId.Id;

@@ -28,6 +28,7 @@ public class ExchangeLegacyTests
             { "username": "anna", "password": "secret", "items": [
               { "id": "budget", "subject": "Budget", "start": "{{At(1, 2)}}", "end": "{{At(1, 6)}}", "location": "Room 4", "categories": ["Finance"] },
               { "id": "review", "subject": "Review", "start": "{{At(2, 3)}}", "end": "{{At(2, 5)}}" },
+              { "id": "standup", "subject": "Standup", "start": "{{At(2, 10)}}", "end": "{{At(2, 11)}}" },
               { "id": "holiday", "subject": "Holiday", "start": "{{At(1, 0)}}", "end": "{{At(3, 0)}}", "isAllDayEvent": true } ] }
             """)!.ToJsonString());
         var server = EwsApi.Start(data, certificate);
@@ -61,7 +62,7 @@ public class ExchangeLegacyTests
     {
         var activities = Import(new(2024, 5, 2), new(2024, 5, 2));
 
-        Assert.Equal(["Review 02 04-02 05"], activities.Select(Describe));
+        Assert.Equal(["Review 02 04-02 05", "Standup 02 10-02 11"], activities.Select(Describe).Order());
     }
 
     [Fact]

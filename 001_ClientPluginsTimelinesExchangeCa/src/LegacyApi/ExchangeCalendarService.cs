@@ -30,7 +30,17 @@ public class ExchangeCalendarService
             MaxEntriesReturnedSpecified = true,
         };
 
-        return GetCalendarItems(service, calendarView);
+        try
+        {
+            var items = GetCalendarItems(service, calendarView);
+            service.Close();
+            return items;
+        }
+        catch
+        {
+            service.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItems(Exchange365WS.ExchangeServicePortTypeClient service, Exchange365WS.CalendarViewType calendarView)

@@ -238,6 +238,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ShowCancelButton = false;
                 IsRefreshing = false;
                 _authCancelTokenSource = null;
+                // A retry with the test command signs in interactively.
+                _isFirstLoad = false;
             }
         }
 
@@ -272,8 +274,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar");
-                    timeline.SourceTypeName = "ExchangeCalendar";
+                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "ExchangeCalendar");
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                     timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
