@@ -147,7 +147,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google Calendar"] : State.EditedTimeline.DisplayName;
-                await LoadCalendars();
+                try
+                {
+                    await LoadCalendars();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -228,11 +235,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (credential == null)
                     return false;
 
-                editorTimeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendar", "Google Calendar");
+                editorTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "Google Calendar");
 
                 editorTimeline.SourceAddress = "";
                 editorTimeline.TimelineKey = timelineLocalId;
-                editorTimeline.SourceTypeName = "GoogleCalendar";
+                editorTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
                 editorTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
@@ -243,9 +250,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // edited timeline.
             editorTimeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
-            // Throws if CalendarList is still null, which happens when finishing before any
-            // calendars were loaded.
-            var selectedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+            // A calendar list that was never loaded has nothing checked.
+            var selectedCalendars = (CalendarList ?? []).Where(c => c.IsChecked).ToArray();
             if (!selectedCalendars.Any())
             {
                 // At least one calendar must be checked; the wizard stays on this page and shows

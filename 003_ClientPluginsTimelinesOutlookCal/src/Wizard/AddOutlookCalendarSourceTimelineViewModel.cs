@@ -285,9 +285,9 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         if (this.State.EditedTimeline == null)
         {
             timeline = (OutlookCalendarTimeline)this.timelineFactory.Create(
-                OutlookCalendarTimeline.OutlookCalendarSourceId,
+                OutlookCalendarPlugin.TimelineTypeName,
                 OutlookCalendarTimeline.OutlookCalendarSourceId);
-            timeline.SourceTypeName = OutlookCalendarTimeline.OutlookCalendarSourceId;
+            timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
         }
         else
         {
