@@ -32,15 +32,15 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
     /// </summary>
     private bool IsPrivateWindow(nint windowHandle)
     {
-        var automationElement = AutomationElement.FromHandle(windowHandle);
-        // A window with no accessible name cannot be compared with the title, so it counts as not
-        // private.
-        if (automationElement == null || string.IsNullOrEmpty(automationElement.Current.Name))
-        {
-            return false;
-        }
         try
         {
+            var automationElement = AutomationElement.FromHandle(windowHandle);
+            // A window with no accessible name cannot be compared with the title, so it counts as not
+            // private.
+            if (automationElement == null || string.IsNullOrEmpty(automationElement.Current.Name))
+            {
+                return false;
+            }
             // Passes the accessible name as the full title to compare against the helper's title
             // for the same handle.
             nint windowHandle2 = windowHandle;
