@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Finkit.ManicTime.Shared.Logging;
 
 namespace Plugins.CustomTitle
@@ -9,7 +8,6 @@ namespace Plugins.CustomTitle
   public class CustomTitleFileWatcher
   {
     private readonly object syncRoot;
-    private EventHandler changed;
     private FileSystemWatcher fileWatcher;
     private FileSystemWatcher directoryWatcher;
     private readonly string filePath;
@@ -17,42 +15,14 @@ namespace Plugins.CustomTitle
     private readonly string directoryPath;
     private readonly string parentDirectoryPath;
 
-    public event EventHandler Changed
-    {
-      add
-      {
-        EventHandler combined;
-        // Lock-free subscribe: retries the combine until no other thread replaced the delegate in
-        // between.
-        EventHandler current = changed;
-        EventHandler previous;
-        do
-        {
-          previous = current;
-          combined = (EventHandler)Delegate.Combine(previous, value);
-        }
-        while ((object)(current = Interlocked.CompareExchange<EventHandler>(ref changed, combined, previous)) != previous);
-      }
-      remove
-      {
-        EventHandler combined;
-        EventHandler current = changed;
-        EventHandler previous;
-        do
-        {
-          previous = current;
-          combined = (EventHandler)Delegate.Remove(previous, value);
-        }
-        while ((object)(current = Interlocked.CompareExchange<EventHandler>(ref changed, combined, previous)) != previous);
-      }
-    }
+    public event EventHandler Changed;
 
     public CustomTitleFileWatcher(string path)
     {
       syncRoot = new object();
       // Starts with an empty handler so RaiseChanged can invoke without a null check, even after
       // every listener unsubscribes.
-      changed = delegate {
+      Changed = delegate {
       };
       filePath = path;
       directoryPath = Path.GetDirectoryName(path);
@@ -84,9 +54,9 @@ namespace Plugins.CustomTitle
           fileWatcher.Deleted += OnFileChanged;
           fileWatcher.Renamed += OnFileChanged;
         }
-        catch (Exception value)
+        catch (Exception ex)
         {
-          ApplicationLog.WriteError(value);
+          ApplicationLog.WriteError(ex);
         }
       }
     }
@@ -143,7 +113,7 @@ namespace Plugins.CustomTitle
     private void RaiseChanged()
     {
       // Runs on the watcher's thread, and for file events while syncRoot is held.
-      changed(this, EventArgs.Empty);
+      Changed(this, EventArgs.Empty);
     }
   }
 }

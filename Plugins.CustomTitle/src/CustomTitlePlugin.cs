@@ -31,7 +31,7 @@ public class CustomTitlePlugin : IDisposable
         // Migration runs before creating from defaults, so an older edited rules file is moved in
         // rather than hidden by a fresh default copy.
         MigrateFile(Path.Combine(dataDir, "ct.rules.json"), _customTitleRetreiver.GetLocalRulesFilePath());
-        CreateLocalRuleFromGlobalIfItDoesntnExist(_customTitleRetreiver.GetLocalRulesFilePath());
+        CreateLocalRuleFromGlobalIfItDoesntExist(_customTitleRetreiver.GetLocalRulesFilePath());
         
     }
         
@@ -74,7 +74,7 @@ public class CustomTitlePlugin : IDisposable
             
     }
         
-    private void CreateLocalRuleFromGlobalIfItDoesntnExist(string rulesPath)
+    private void CreateLocalRuleFromGlobalIfItDoesntExist(string rulesPath)
     {
         try
         {

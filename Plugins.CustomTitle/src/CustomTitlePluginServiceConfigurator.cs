@@ -13,14 +13,14 @@ public class CustomTitlePluginServiceConfigurator(PluginContext pluginContext) :
     {
         // One instance is shared: the title retriever receives it and the container hands out the
         // same object, so the enable setting reaches both.
-        var jumpListJumpListJumpListRecentFileRetreiver = new JumpListRecentFileRetriever();
-        var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListJumpListJumpListRecentFileRetreiver);
+        var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
+        var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
 
 
         // Registered under the interface and under its own type, both resolving to this one
         // instance.
         services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
         services.AddSingleton(customTitleRetreiver);
-        services.AddSingleton(jumpListJumpListJumpListRecentFileRetreiver);
+        services.AddSingleton(jumpListRecentFileRetriever);
     }
 }

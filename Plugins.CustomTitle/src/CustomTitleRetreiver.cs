@@ -28,9 +28,9 @@ namespace Plugins.CustomTitle
         }
 
         private CustomTitleFileWatcher _watcher;
-        private string _localFilesRunes;
-        private string _commonFilesRunes;
-        private TitleRule[] _tripplets;
+        private string _localRulesFilePath;
+        private string _commonRulesFilePath;
+        private TitleRule[] _rules;
 
         private string LocalRulesFilePath
         {
@@ -38,17 +38,17 @@ namespace Plugins.CustomTitle
             {
                 // The watcher is created only when the local path is first read. Later reloads
                 // reuse the cached path, so the watcher is never started twice.
-                if( _localFilesRunes == null )
+                if( _localRulesFilePath == null )
                 {
-                    _localFilesRunes = GetLocalRulesFilePath();
+                    _localRulesFilePath = GetLocalRulesFilePath();
                     InitializeFileWatcher();
                 }
 
-                return _localFilesRunes;
+                return _localRulesFilePath;
             }
         }
 
-        private string CommonRulesFilePath => _commonFilesRunes ?? ( _commonFilesRunes = GetCommonRulesFilePath() );
+        private string CommonRulesFilePath => _commonRulesFilePath ?? ( _commonRulesFilePath = GetCommonRulesFilePath() );
 
         private TitleRule[] Rules
         {
@@ -58,8 +58,8 @@ namespace Plugins.CustomTitle
                 // so a per-user rule overrides a shared rule for the same process. TitleRule does
                 // not override equality, so Union removes no rules here. Setting the field to null
                 // makes the next call reload both files.
-                return _tripplets ?? ( _tripplets =
-                    LoadTrippletsFromFile( LocalRulesFilePath ).Union( LoadTrippletsFromFile( CommonRulesFilePath ) )
+                return _rules ?? ( _rules =
+                    LoadRulesFromFile( LocalRulesFilePath ).Union( LoadRulesFromFile( CommonRulesFilePath ) )
                         .ToArray() );
             }
         }
@@ -89,16 +89,16 @@ namespace Plugins.CustomTitle
                         return cachedDocument;
                     }
 
-                    foreach( var tripplet in Rules.Where( t =>
+                    foreach( var rule in Rules.Where( t =>
                         string.Equals( application.ProcessName, t.ProcessName, StringComparison.OrdinalIgnoreCase ) ) )
                     {
                         string documentPath = string.Empty;
                         string documentName = string.Empty;
 
-                        if( tripplet.TitleReplacement != null )
+                        if( rule.TitleReplacement != null )
                         {
-                            if( !TryCreateWithCapturingBetweenByRegexes( application.WindowTitle,
-                                tripplet.TitlePattern, tripplet.TitleReplacement,
+                            if( !TryReplaceByRegex( application.WindowTitle,
+                                rule.TitlePattern, rule.TitleReplacement,
                                 out documentPath ) )
                             {
                                 // If the title pattern does not match, this rule is skipped and
@@ -109,7 +109,7 @@ namespace Plugins.CustomTitle
                         else
                         {
                             // ReSharper disable once PossibleNullReferenceException
-                            var match = Regex.Match( application.WindowTitle, tripplet.TitlePattern );
+                            var match = Regex.Match( application.WindowTitle, rule.TitlePattern );
 
                             // The first non-empty, trimmed capture group becomes the path. A
                             // pattern without groups leaves the path empty, so this rule yields
@@ -127,12 +127,12 @@ namespace Plugins.CustomTitle
                             }
                         }
 
-                        if( tripplet.DocumentPattern != null )
+                        if( rule.DocumentPattern != null )
                         {
-                            if( tripplet.DocumentReplacement != null )
+                            if( rule.DocumentReplacement != null )
                             {
-                                if( !TryCreateWithCapturingBetweenByRegexes( application.WindowTitle,
-                                    tripplet.DocumentPattern, tripplet.DocumentReplacement,
+                                if( !TryReplaceByRegex( application.WindowTitle,
+                                    rule.DocumentPattern, rule.DocumentReplacement,
                                     out documentName ) )
                                 {
                                     // If a document replacement is given but does not match, the
@@ -143,7 +143,7 @@ namespace Plugins.CustomTitle
                             else
                             {
                                 // ReSharper disable once PossibleNullReferenceException
-                                var match = Regex.Match( application.WindowTitle, tripplet.DocumentPattern );
+                                var match = Regex.Match( application.WindowTitle, rule.DocumentPattern );
 
                                 if( match.Success && match.Groups.Count >= 2 )
                                 {
@@ -225,23 +225,22 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private bool TryCreateWithCapturingBetweenByRegexes( string applicationWindowTitle, string leftRegex,
-            string rightRegex, out string newString )
+        private bool TryReplaceByRegex( string applicationWindowTitle, string pattern,
+            string replacement, out string newString )
         {
-            var capturingGroup = 0;
-            var value = rightRegex;
+            var matchCount = 0;
 
             // Each match is rewritten with the replacement's $n references. The counter tells a
             // non-matching pattern apart from a replacement that produces an empty string. For
             // example, the title "Report.docx - Word" with pattern "^(.*) - Word$" and replacement
             // "$1" gives "Report.docx".
-            newString = Regex.Replace( applicationWindowTitle, leftRegex, m =>
+            newString = Regex.Replace( applicationWindowTitle, pattern, m =>
             {
-                capturingGroup++;
-                return m.Result( value );
+                matchCount++;
+                return m.Result( replacement );
             } );
 
-            return capturingGroup > 0;
+            return matchCount > 0;
         }
 
         public void Dispose()
@@ -287,11 +286,11 @@ namespace Plugins.CustomTitle
             {
                 // Only the rule array is dropped, and under the same lock as GetDocument, so a
                 // lookup in progress finishes with the old rules.
-                _tripplets = null;
+                _rules = null;
             }
         }
 
-        private static TitleRule[] LoadTrippletsFromFile( string fileName )
+        private static TitleRule[] LoadRulesFromFile( string fileName )
         {
             try
             {
