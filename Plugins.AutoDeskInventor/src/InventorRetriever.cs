@@ -15,7 +15,7 @@ namespace Plugins.AutoDeskInventor;
 /// <summary>
 /// Detected documents are cached per application rather than per document.
 /// </summary>
-[DocumentRetreiverAttribute(DocumentCacheOption = DocumentCacheOption.Application)]
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Application)]
 public class InventorRetriever : DocumentRetreiverBase
 {
     private readonly Dictionary<string, DocumentInfo> _cachedDocuments = new Dictionary<string, DocumentInfo>();

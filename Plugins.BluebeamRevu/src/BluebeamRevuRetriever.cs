@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
-using Plugins.BluebeamRevu;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 
@@ -107,8 +106,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
             // Group 0 is the whole match, so the first group after it is the named filename
             // capture, trimmed.
-            var group1 = match.Groups.Cast<Group>().Skip(1).Select(x => x.ToString().Trim()).FirstOrDefault();
-            return group1;
+            return match.Groups.Cast<Group>().Skip(1).Select(x => x.ToString().Trim()).FirstOrDefault();
         }
     }
 
@@ -139,10 +137,10 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         // Names without extension can repeat across folders; only the entry with the newest
         // LastWriteTime is kept per name.
         _cachedRecentFiles[version] = ReadRecentFiles(fileInfo)
-            .Select(x => new { First = Path.GetFileNameWithoutExtension(x.FileName), Second = x })
-            .GroupBy(x => x.First)
-            .Select(x => x.OrderByDescending(x => x.Second.LastWriteTime).First())
-            .ToDictionary(x => x.First, x => x.Second);
+            .Select(x => new { Name = Path.GetFileNameWithoutExtension(x.FileName), Entry = x })
+            .GroupBy(x => x.Name)
+            .Select(x => x.OrderByDescending(x => x.Entry.LastWriteTime).First())
+            .ToDictionary(x => x.Name, x => x.Entry);
 
         _cacheFileStamp[version] = fileInfo.LastWriteTimeUtc;
     }
@@ -177,8 +175,8 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
     private string GetRecentFilesFilePath(int version)
     {
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var craData = $@"Bluebeam_Software\Bluebeam Revu\{version}";
-        var path = Path.Combine(path1: appData, path2: craData);
+        var revuData = $@"Bluebeam_Software\Bluebeam Revu\{version}";
+        var path = Path.Combine(path1: appData, path2: revuData);
         return Path.Combine(path, @"Revu\Mru.data");
     }
 }

@@ -43,9 +43,7 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
             }
             // Passes the accessible name as the full title to compare against the helper's title
             // for the same handle.
-            nint windowHandle2 = windowHandle;
-            var current = automationElement.Current;
-            return PrivateWindowMode(windowHandle2, current.Name);
+            return PrivateWindowMode(windowHandle, automationElement.Current.Name);
         }
         catch (Exception ex)
         {
@@ -87,15 +85,13 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
         }
         string text = windowsTitle.Substring(title.Length).Trim();
         // The Russian client is recognised by its automation tree, not by its title text.
-        if (IsRussianBrownser(windowHandle))
+        if (IsRussianBrowser(windowHandle))
         {
             return text.EndsWith("[тайный режим]", StringComparison.OrdinalIgnoreCase);
         }
         if (Regex.IsMatch(text, "^\\d+$"))
         {
-            char ch = text[0];
-            char[] anyOf = new char[2] { 'ó', '¢' };
-            return !ch.IsAnyOf(anyOf);
+            return !text[0].IsAnyOf('ó', '¢');
         }
         return false;
     }
@@ -112,7 +108,7 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
         return false;
     }
 
-    private bool IsRussianBrownser(nint windowHandle)
+    private bool IsRussianBrowser(nint windowHandle)
     {
         return russianClientAutomation.TestRules(windowHandle);
     }
@@ -128,7 +124,7 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
         public Brave70RussianClientAutomation(ILoggerFactory loggerFactory)
         {
             logger = loggerFactory.CreateLogger<Brave70RussianClientAutomation>();
-            AutomationNodeRule[] nodes = new AutomationNodeRule[4]
+            AutomationNodeRule[] nodes = new AutomationNodeRule[]
             {
                 new AutomationNodeRule(ControlType.Pane),
                 new AutomationNodeRule(ControlType.Pane),

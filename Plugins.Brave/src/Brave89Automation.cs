@@ -17,7 +17,7 @@ public class Brave89Automation : IAutomationDocumentRetreiver
     public Brave89Automation(ILoggerFactory loggerFactory)
     {
         logger = loggerFactory.CreateLogger<Brave89Automation>();
-        AutomationNodeRule[] array = new AutomationNodeRule[6]
+        AutomationNodeRule[] nodes = new AutomationNodeRule[]
         {
             new AutomationNodeRule(ControlType.Pane),
             new AutomationNodeRule(ControlType.Pane),
@@ -27,7 +27,7 @@ public class Brave89Automation : IAutomationDocumentRetreiver
             new AutomationNodeRule(ControlType.Edit)
         };
         // The third argument is true, matching the skipFirstRule flag in the other paths.
-        path = new AutomationPath(array, logger, true);
+        path = new AutomationPath(nodes, logger, true);
     }
 
     public bool TestRules(nint windowHandle)

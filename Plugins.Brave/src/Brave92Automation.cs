@@ -20,7 +20,7 @@ public class Brave92Automation : IAutomationDocumentRetreiver
     public Brave92Automation(ILoggerFactory loggerFactory)
     {
         logger = loggerFactory.CreateLogger<Brave92Automation>();
-        AutomationNodeRule[] array = new AutomationNodeRule[7]
+        AutomationNodeRule[] nodes = new AutomationNodeRule[]
         {
             new AutomationNodeRule(ControlType.Pane),
             new AutomationNodeRule(ControlType.Pane),
@@ -31,7 +31,7 @@ public class Brave92Automation : IAutomationDocumentRetreiver
             new AutomationNodeRule(ControlType.Edit)
         };
         // The third argument is true, as in the other paths.
-        path = new AutomationPath(array, logger, true);
+        path = new AutomationPath(nodes, logger, true);
     }
 
     public bool TestRules(nint windowHandle)
