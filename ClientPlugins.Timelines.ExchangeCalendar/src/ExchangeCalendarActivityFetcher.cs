@@ -21,19 +21,19 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 {
     private readonly ITimelineEntityFactory                        _timelineEntityFactory;
     private readonly Office365Credentials                          _credentials;
-    private readonly Office365CalendarService                      _office365CalenderService;
+    private readonly Office365CalendarService                      _office365CalendarService;
     private readonly IPE                                           _iIpe;
     private readonly GlobalAppSettings                             _globalAppSettings;
     public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, 
         Office365Credentials credentials, 
-        Office365CalendarService office365CalenderService, 
+        Office365CalendarService office365CalendarService, 
         IPE iIpe, 
         GlobalAppSettings globalAppSettings
         )
     {
         _timelineEntityFactory = timelineEntityFactory;
         _credentials = credentials;
-        _office365CalenderService = office365CalenderService;
+        _office365CalendarService = office365CalendarService;
         _iIpe = iIpe;
         _globalAppSettings = globalAppSettings;
     }

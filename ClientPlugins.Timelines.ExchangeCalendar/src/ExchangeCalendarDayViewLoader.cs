@@ -17,19 +17,19 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
     private readonly ITimelineEntityFactory                        _timelineEntityFactory;
     private readonly Office365Credentials                          _credentials;
-    private readonly Office365CalendarService                      _office365CalenderService;
+    private readonly Office365CalendarService                      _office365CalendarService;
     private readonly IPE                                           _iIpe;
     private readonly GlobalAppSettings                             _globalAppSettings;
     public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, 
         Office365Credentials credentials, 
-        Office365CalendarService office365CalenderService, 
+        Office365CalendarService office365CalendarService, 
         IPE iIpe, 
         GlobalAppSettings globalAppSettings
         )
     {
         _timelineEntityFactory = timelineEntityFactory;
         _credentials = credentials;
-        _office365CalenderService = office365CalenderService;
+        _office365CalendarService = office365CalendarService;
         _iIpe = iIpe;
         _globalAppSettings = globalAppSettings;
     }
@@ -39,6 +39,6 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
         // The callback runs on a worker thread with every requested timeline mapped to a null
         // result and no exception, so callers must expect null values and must not assume the UI
         // thread.
-        ThreadHelper.QueueUserWorkItem(() => onLoadComplete((from n in timelinesWithTimestamps.Keys select n).ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), null));
+        ThreadHelper.QueueUserWorkItem(() => onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null));
     }
 }

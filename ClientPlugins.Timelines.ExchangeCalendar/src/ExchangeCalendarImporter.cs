@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// Username and password win over the access token when both are present. With neither, it
         /// throws.
         /// </summary>
-        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
         {
             if (timeline.Properties.TryGetValue("Username", out var username) && timeline.Properties.TryGetValue("Password", out var password))
             {
@@ -41,9 +41,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // This blocks on the async enumerable and task with .Result, so the caller waits
                 // for the whole fetch.
                 var allCalendarItems =
-                    office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(0), to.AddDays(1), timeline).ToArrayAsync().Result;
+                    office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(0), to.AddDays(1), timeline).ToArrayAsync().Result;
 
-                var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
                 // An empty calendar selection puts every event into a single main group instead of
                 // one group per calendar.
@@ -57,22 +57,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // The mailbox time zone ID must be a Windows zone ID known to this machine, otherwise
             // FindSystemTimeZoneById throws.
-            var localtimezone = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
+            var localTimeZone = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
 
             var result = new List<Activity>();
 
-            for (var i = 0; i < calendarItems.Length; i++)
+            foreach (var calendar in calendarItems)
             {
-                var calendar = calendarItems[i];
-
                 // Each calendar gets a new group object, even when all calendars share the main
                 // group identity.
                 var group = isCalendarSelectionEmpty ? getNewGroup().SetupMainGroup() : getNewGroup().SetupGroup(calendar.Calendar.Name, calendar.Calendar.Color);
 
-                var items = calendar.Items;
-                for (var i2 = 0; i2 < items.Length; i2++)
+                foreach (var calItem in calendar.Items)
                 {
-                    CalendarItem calItem = items[i2];
                     // All-day events are kept only when they start exactly at the shifted start of
                     // "from". This stops multi-day all-day events from repeating on every day of
                     // the range.
@@ -81,7 +77,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         continue;
                     }
 
-                    var startEnd = CalendarItemService.GetTimes(calItem, localtimezone, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
+                    var startEnd = CalendarItemService.GetTimes(calItem, localTimeZone, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
 
                     // A null startEnd means the timed event falls outside the range. All-day
                     // events skip this check because they take from/to directly.
@@ -161,9 +157,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var result = new List<Activity>();
 
-            for (int i = 0; i < calendarItems.Length; i++)
+            foreach (var item in calendarItems)
             {
-                var item = calendarItems[i];
                 if (item.IsAllDayEvent)
                 {
                     // Legacy times are converted to the machine's local zone before being compared
@@ -178,10 +173,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 activity.SourceId = item.ItemId.Id;
                 activity.DisplayName = item.Subject + (!string.IsNullOrEmpty(item.Location) ? $" ({item.Location})" : "")
                                                     + (item.Categories != null && item.Categories.Length > 0 ? $" [{string.Join(" // ", item.Categories)}]" : "");
-                var summary = item.Subject;
                 activity.Group = group;
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(summary);
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(summary);
+                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(item.Subject);
+                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(item.Subject);
 
                 if (item.IsAllDayEvent)
                 {

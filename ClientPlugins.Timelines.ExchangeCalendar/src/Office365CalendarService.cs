@@ -20,13 +20,13 @@ public class Office365CalendarService
     private readonly DataAccessApi _dataAccessApi;
 
     public Office365CalendarService(
-        Office365Credentials globCredentials,
+        Office365Credentials credentials,
         Office365Authentication authentication,
         TimelinesMessageClient timelinesMessageClient,
         DataAccessApi dataAccessApi
     )
     {
-        _credentials = globCredentials;
+        _credentials = credentials;
         _authentication = authentication;
         _messageClient = timelinesMessageClient;
         _dataAccessApi = dataAccessApi;

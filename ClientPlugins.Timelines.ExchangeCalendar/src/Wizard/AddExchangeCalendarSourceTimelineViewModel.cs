@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory _timelineFactory;
         private readonly Office365Authentication _office365Authentication;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private bool _isFirstLoad;
         private DelegateCommand _testConnectionCommand;
         private string _updateInterval;
@@ -154,12 +154,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         }
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
-            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             _timelineFactory = timelineFactory;
             _credentials = credentials;
             _office365Authentication = authentication;
-            _office365CalenderService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
             Name = Translation.Current["AddExchangeCalendarSourceTimelineViewModel.TabName"];
             Title = Translation.Current["AddExchangeCalendarSourceTimelineViewModel.TabName"];
             // The interval is held as text in seconds; 900 seconds is 15 minutes.
@@ -246,7 +246,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private async Task RefreshCalendarList()
         {
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            CalendarList = await _office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await _office365CalendarService.GetCalendarViewModelItems();
             // Ticks calendars chosen before, matched by Id; a new timeline has no edited timeline,
             // so nothing is ticked.
             if (timeline != null && timeline.SelectedCalendars != null)
