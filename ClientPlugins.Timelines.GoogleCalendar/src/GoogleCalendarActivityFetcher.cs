@@ -43,7 +43,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
             // Each day is fetched separately between its shifted start and end, and its events are
             // sorted by end time, latest first.
             foreach (var activity in googleCalendarImporter.GetEvents(localTimeline.TimelineKey, () => timelineEntityFactory.Create<Group>(timeline),
-                         () => timelineEntityFactory.Create<Activity>(timeline), localTimeline.CalendarsToShow, date.AsStartDateTime((TimeSpan) dayStartShift), date.AsEndDateTime((TimeSpan) dayStartShift))
+                         () => timelineEntityFactory.Create<Activity>(timeline), localTimeline.CalendarsToShow, date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift))
                      .OrderByDescending(a => a.EndTime))
             {
                 yield return activity;

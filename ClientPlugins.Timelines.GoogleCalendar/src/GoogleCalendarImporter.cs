@@ -42,40 +42,40 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     
                     // Read once per calendar so every event in the group is compared against the
                     // same day start shift.
-                    var daystartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+                    var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
                     // All-day and zero-length or reversed events are dropped here, so the all-day
                     // branch below is never reached.
                     return g.CalendarEvents
                         .Where(s => !s.IsAllDay && s.StartTime < s.EndTime)
-                        .Where(s => s.StartTime.DateTime.FromUnshiftedDateTime() >= from.AsStartDate(daystartShift)
-                                    && s.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate(daystartShift))
+                        .Where(s => s.StartTime.DateTime.FromUnshiftedDateTime() >= from.AsStartDate(dayStartShift)
+                                    && s.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate(dayStartShift))
                         .Select(a =>
                         {
-                            var ms = createActivity();
+                            var activity = createActivity();
                             // The group id prefix keeps the key distinct for events with the same
                             // id in different calendars.
-                            ms.SourceId = $"{group.GroupId}::{a.Id}";
-                            ms.DisplayName = a.Summary + (string.IsNullOrEmpty(a.Location) ? "" : $" ({a.Location})");
-                            ms.TooltipDescription = ms.DisplayName.GetPluginTooltipDescription(a.Description);
-                            ms.DetailsDescription = ms.DisplayName.GetPluginDetailsDescription(a.Description);
-                            ms.Group = group;
+                            activity.SourceId = $"{group.GroupId}::{a.Id}";
+                            activity.DisplayName = a.Summary + (string.IsNullOrEmpty(a.Location) ? "" : $" ({a.Location})");
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(a.Description);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(a.Description);
+                            activity.Group = group;
 
                             if (!a.IsAllDay)
                             {
                                 // Clipping keeps the activity inside the period, so an event
                                 // ending after the period ends at its end.
-                                ms.StartTime = a.StartTime.DateTime < from ? from : a.StartTime.DateTime;
-                                ms.EndTime = a.EndTime.DateTime > to ? to : a.EndTime.DateTime;
+                                activity.StartTime = a.StartTime.DateTime < from ? from : a.StartTime.DateTime;
+                                activity.EndTime = a.EndTime.DateTime > to ? to : a.EndTime.DateTime;
                             }
                             else
                             {
-                                ms.StartTime = from;
-                                ms.IsActive = true;
-                                ms.EndTime = to;
+                                activity.StartTime = from;
+                                activity.IsActive = true;
+                                activity.EndTime = to;
                             }
 
-                            return ms;
+                            return activity;
                         });
                 })
                 .ToArray();
