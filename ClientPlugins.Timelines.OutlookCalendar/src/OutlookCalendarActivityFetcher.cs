@@ -42,7 +42,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // Each day is bounded by AsStartDateTime and AsEndDateTime with the day start
                 // shift. This lets a shifted day reach past local midnight. One importer call is
                 // made per day, and it runs lazily as the caller enumerates.
-                var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
+                var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift), dayStartShift);
 
                 foreach (var activity in events.OrderByDescending(a => a.EndTime))
                 {

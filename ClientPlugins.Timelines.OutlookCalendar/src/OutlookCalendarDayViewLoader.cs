@@ -35,27 +35,24 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    using (var enumerator = timelinesWithTimestamps.Keys.GetEnumerator())
-                        while (enumerator.MoveNext())
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        // A failure on one timeline is logged and reported with a null result
+                        // and the exception, and the loop moves on to the rest.
+                        try
                         {
-                            var timeline = enumerator.Current;
-
-                            // A failure on one timeline is logged and reported with a null result
-                            // and the exception, and the loop moves on to the rest.
-                            try
-                            {
-                                var outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
-                                // onLoadComplete is called once per timeline with a single-entry
-                                // dictionary, so results arrive incrementally. The day start shift
-                                // is read again for every timeline.
-                                onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[] { }, null)), null);
-                            }
-                            catch (Exception e)
-                            {
-                                ApplicationLog.WriteError(e);
-                                onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
-                            }
+                            var outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
+                            // onLoadComplete is called once per timeline with a single-entry
+                            // dictionary, so results arrive incrementally. The day start shift
+                            // is read again for every timeline.
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[] { }, null)), null);
                         }
+                        catch (Exception e)
+                        {
+                            ApplicationLog.WriteError(e);
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+                        }
+                    }
                 }
                 catch (Exception e)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Win32.COM;
@@ -23,7 +24,6 @@ public static class OutlookCalendarImporter
 	public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
 	{
 		object application = null;
-		Activity[] result;
 		try
 		{
 			try
@@ -49,27 +49,27 @@ public static class OutlookCalendarImporter
 				ApplicationLog.WriteError(ex2);
 				application = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 			}
-			object session = application.CallMethod(StringResources.GetString(21542), System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+			object session = application.CallMethod(StringResources.GetString(21542), BindingFlags.GetProperty, Array.Empty<object>());
 			List<Activity> list = new List<Activity>();
 			OutlookGroups outlookGroups = new OutlookGroups();
-			object mapiNamespace = application.CallMethod("GetNamespace", System.Reflection.BindingFlags.InvokeMethod, "MAPI");
+			object mapiNamespace = application.CallMethod("GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 			// A failure while reading categories is swallowed. Import then continues, and every
 			// appointment falls back to its calendar's group.
 			try
 			{
-				System.Collections.IEnumerable categories = (System.Collections.IEnumerable)mapiNamespace.CallMethod("Categories", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+				System.Collections.IEnumerable categories = (System.Collections.IEnumerable)mapiNamespace.CallMethod("Categories", BindingFlags.GetProperty, Array.Empty<object>());
 				foreach (object category in categories)
 				{
 					Group group = getNewGroup();
-					group.DisplayName = category.CallMethod("Name", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>()).ToString();
+					group.DisplayName = category.CallMethod("Name", BindingFlags.GetProperty, Array.Empty<object>()).ToString();
 					group.DisplayKey = group.DisplayName;
 					// A category color outside 0 to 25 throws ArgumentOutOfRangeException. That
 					// error is not a COMException, so it aborts the whole import.
-					group.Color = OutlookGroups.MapOutlookColorToColor((int)category.CallMethod("Color", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>()));
-					((TimelineEntity)group).SourceId = group.DisplayName;
+					group.Color = OutlookGroups.MapOutlookColorToColor((int)category.CallMethod("Color", BindingFlags.GetProperty, Array.Empty<object>()));
+					group.SourceId = group.DisplayName;
 					outlookGroups.Add(group);
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(categories);
+				Marshal.ReleaseComObject(categories);
 			}
 			catch (COMException)
 			{
@@ -83,47 +83,47 @@ public static class OutlookCalendarImporter
 				// A null id means the default calendar folder, which is folder type 9.
 				if (outlookCalendar.OutlookCalendarId == null)
 				{
-					folder = mapiNamespace.CallMethod("GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, 9);
+					folder = mapiNamespace.CallMethod("GetDefaultFolder", BindingFlags.InvokeMethod, 9);
 				}
 				else
 				{
-					folder = session.CallMethod("Folders", System.Reflection.BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
+					folder = session.CallMethod("Folders", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
 				}
-				object items = folder.CallMethod("Items", System.Reflection.BindingFlags.InvokeMethod, null);
+				object items = folder.CallMethod("Items", BindingFlags.InvokeMethod, null);
 				Group calendarGroup = getNewGroup();
 				calendarGroup.Color = outlookCalendar.Color;
 				calendarGroup.DisplayName = outlookCalendar.Name;
 				calendarGroup.DisplayKey = calendarGroup.DisplayName;
-				((TimelineEntity)calendarGroup).SourceId = outlookCalendar.OutlookCalendarId;
+				calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
 				// This replaces the previous calendar's default group, so uncategorised
 				// appointments land in the calendar currently being read.
 				outlookGroups.SetDefaultGroup(calendarGroup);
 				// Sorting and IncludeRecurrences are set before Find, so that recurring
 				// appointments are expanded into individual occurrences.
-				items.CallMethod("Sort", System.Reflection.BindingFlags.InvokeMethod, "[Start]", false);
-				items.CallMethod("IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, true);
-				object foundItems = items.CallMethod("Find", System.Reflection.BindingFlags.InvokeMethod, filter);
-				object appointment = foundItems.CallMethod(StringResources.GetString(22353), System.Reflection.BindingFlags.InvokeMethod, null);
+				items.CallMethod("Sort", BindingFlags.InvokeMethod, "[Start]", false);
+				items.CallMethod("IncludeRecurrences", BindingFlags.SetProperty, true);
+				object foundItems = items.CallMethod("Find", BindingFlags.InvokeMethod, filter);
+				object appointment = foundItems.CallMethod(StringResources.GetString(22353), BindingFlags.InvokeMethod, null);
 				Dictionary<string, Group> groupsByName = new Dictionary<string, Group>();
 				while (appointment != null)
 				{
-					DateTime start = (DateTime)appointment.CallMethod("Start", System.Reflection.BindingFlags.GetProperty, null);
-					DateTime end = (DateTime)appointment.CallMethod("EndTime", System.Reflection.BindingFlags.GetProperty, null);
-					bool allDayEvent = (bool)appointment.CallMethod("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null);
+					DateTime start = (DateTime)appointment.CallMethod("Start", BindingFlags.GetProperty, null);
+					DateTime end = (DateTime)appointment.CallMethod("EndTime", BindingFlags.GetProperty, null);
+					bool allDayEvent = (bool)appointment.CallMethod("AllDayEvent", BindingFlags.GetProperty, null);
 					// Zero-length and inverted timed appointments are dropped. All-day events are
 					// kept only if they start on or before the shifted day that contains `from`.
 					bool inRange = !allDayEvent && start <= to && end >= from && start < end;
 					if (inRange || (allDayEvent && start.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
 					{
-						string organizer = appointment.CallMethod("Organizer", System.Reflection.BindingFlags.GetProperty, null).ToString();
-						string subject = appointment.CallMethod(StringResources.GetString(22290), System.Reflection.BindingFlags.GetProperty, null).ToString();
-						string body = appointment.CallMethod("Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
-						string sourceId = appointment.CallMethod(StringResources.GetString(22298), System.Reflection.BindingFlags.GetProperty, null).ToString();
-						string requiredAttendees = appointment.CallMethod("RequiredAttendees", System.Reflection.BindingFlags.GetProperty, null).ToString();
+						string organizer = appointment.CallMethod("Organizer", BindingFlags.GetProperty, null).ToString();
+						string subject = appointment.CallMethod(StringResources.GetString(22290), BindingFlags.GetProperty, null).ToString();
+						string body = appointment.CallMethod("Body", BindingFlags.GetProperty, null).ToString();
+						string sourceId = appointment.CallMethod(StringResources.GetString(22298), BindingFlags.GetProperty, null).ToString();
+						string requiredAttendees = appointment.CallMethod("RequiredAttendees", BindingFlags.GetProperty, null).ToString();
 						Activity activity = getNewActivity();
-						((TimelineEntity)activity).SourceId = sourceId;
+						activity.SourceId = sourceId;
 						activity.DisplayName = organizer + ((!string.IsNullOrEmpty(body)) ? (" (" + body + ")") : "");
-						string categories = appointment.CallMethod("Categories", System.Reflection.BindingFlags.GetProperty, null).ToString();
+						string categories = appointment.CallMethod("Categories", BindingFlags.GetProperty, null).ToString();
 						if (useCategories)
 						{
 							activity.Group = outlookGroups.GetGroup(categories);
@@ -140,7 +140,7 @@ public static class OutlookCalendarImporter
 								group.DisplayName = categoryName;
 								group.DisplayKey = group.DisplayName;
 								group.Color = RandomColorGenerator.GetRandomColor(categoryName);
-								((TimelineEntity)group).SourceId = categoryName;
+								group.SourceId = categoryName;
 								groupsByName.Add(categoryName.ToLower(), group);
 							}
 							activity.Group = groupsByName[categoryName.ToLower()];
@@ -189,24 +189,23 @@ public static class OutlookCalendarImporter
 					}
 					// Each appointment is released before the next one is fetched, so COM
 					// references do not accumulate over long calendars.
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(appointment);
-					appointment = foundItems.CallMethod("FindNext", System.Reflection.BindingFlags.InvokeMethod, null);
+					Marshal.ReleaseComObject(appointment);
+					appointment = foundItems.CallMethod("FindNext", BindingFlags.InvokeMethod, null);
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(items);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				Marshal.ReleaseComObject(items);
+				Marshal.ReleaseComObject(folder);
 			}
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(mapiNamespace);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
-			result = list.ToArray();
+			Marshal.ReleaseComObject(mapiNamespace);
+			Marshal.ReleaseComObject(session);
+			return list.ToArray();
 		}
 		finally
 		{
 			if (application != null)
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(application);
+				Marshal.ReleaseComObject(application);
 			}
 		}
-		return result;
 	}
 
 	/// <summary>
@@ -225,19 +224,19 @@ public static class OutlookCalendarImporter
 				throw new InvalidOperationException("Failed to get Outlook.Application type");
 			}
 			application = Activator.CreateInstance(typeFromProgID);
-			object session = application.CallMethod(StringResources.GetString(20752), System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
-			object folders = session.CallMethod("Folders", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+			object session = application.CallMethod(StringResources.GetString(20752), BindingFlags.GetProperty, Array.Empty<object>());
+			object folders = session.CallMethod("Folders", BindingFlags.GetProperty, Array.Empty<object>());
 			List<OutlookCalendarFolder> list = new List<OutlookCalendarFolder>();
 			AddCalendarFoldersRecursively(list, "", folders, 0);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+			Marshal.ReleaseComObject(session);
+			Marshal.ReleaseComObject(folders);
 			return list;
 		}
 		finally
 		{
 			if (application != null)
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(application);
+				Marshal.ReleaseComObject(application);
 			}
 		}
 	}
@@ -248,29 +247,28 @@ public static class OutlookCalendarImporter
 	/// </summary>
 	private static void AddCalendarFoldersRecursively(List<OutlookCalendarFolder> folders, string parentName, object folderCollection, int depth)
 	{
-		object folder = folderCollection.CallMethod(StringResources.GetString(20744), System.Reflection.BindingFlags.InvokeMethod, null);
+		object folder = folderCollection.CallMethod(StringResources.GetString(20744), BindingFlags.InvokeMethod, null);
 		while (folder != null)
 		{
 			try
 			{
-				object count = folder.CallMethod("Count", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
-				object name = folder.CallMethod("Name", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+				object count = folder.CallMethod("Count", BindingFlags.GetProperty, Array.Empty<object>());
+				object name = folder.CallMethod("Name", BindingFlags.GetProperty, Array.Empty<object>());
 				if ((int)count == 1)
 				{
-					object entryId = folder.CallMethod("EntryID", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+					object entryId = folder.CallMethod("EntryID", BindingFlags.GetProperty, Array.Empty<object>());
 					folders.Add(new OutlookCalendarFolder
 					{
 						Name = (string.IsNullOrEmpty(parentName) ? name.ToString() : (parentName + "/" + name)),
 						Id = entryId.ToString()
 					});
 				}
-				object subFolders = folder.CallMethod("Folders", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+				object subFolders = folder.CallMethod("Folders", BindingFlags.GetProperty, Array.Empty<object>());
 				if ((int)count == 1 || depth <= 1)
 				{
-					string parentName2 = (string.IsNullOrEmpty(parentName) ? name.ToString() : (parentName + "/" + name));
-					AddCalendarFoldersRecursively(folders, parentName2, subFolders, depth + 1);
+					AddCalendarFoldersRecursively(folders, (string.IsNullOrEmpty(parentName) ? name.ToString() : (parentName + "/" + name)), subFolders, depth + 1);
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolders);
+				Marshal.ReleaseComObject(subFolders);
 			}
 			catch (Exception ex)
 			{
@@ -278,8 +276,8 @@ public static class OutlookCalendarImporter
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				folder = folderCollection.CallMethod(StringResources.GetString(20698), System.Reflection.BindingFlags.InvokeMethod, null);
+				Marshal.ReleaseComObject(folder);
+				folder = folderCollection.CallMethod(StringResources.GetString(20698), BindingFlags.InvokeMethod, null);
 			}
 		}
 	}
@@ -287,7 +285,7 @@ public static class OutlookCalendarImporter
 	/// <summary>
 	/// Late-bound COM call through reflection, so no interop assembly is required.
 	/// </summary>
-	private static object CallMethod(this object source, string methodName, System.Reflection.BindingFlags flags, params object[] parameters)
+	private static object CallMethod(this object source, string methodName, BindingFlags flags, params object[] parameters)
 	{
 		return source.GetType().InvokeMember(methodName, flags, null, source, parameters);
 	}

@@ -88,7 +88,7 @@ public class OutlookGroups : List<Group>
 		case 25:
 			return ColorHelper.RgbValuesToColor((byte)ConstantData.GetInt(67), (byte)ConstantData.GetInt(68), (byte)ConstantData.GetInt(37));
 		default:
-			throw new ArgumentOutOfRangeException("outlookColor");
+			throw new ArgumentOutOfRangeException(nameof(outlookColor));
 		}
 	}
 
@@ -109,10 +109,10 @@ public class OutlookGroups : List<Group>
 		{
 			return DefaultGroup;
 		}
-		string categoryName = categories.Split(new char[1] { ',' }).First().Trim();
+		string categoryName = categories.Split(',').First().Trim();
 		// If several groups share a display name, the first one added wins. Category groups are
 		// added before any calendar default.
-		Group result = this.FirstOrDefault((Group g) => g.DisplayName == categoryName);
+		Group result = this.FirstOrDefault(g => g.DisplayName == categoryName);
 		if (result == null)
 		{
 			result = DefaultGroup;
